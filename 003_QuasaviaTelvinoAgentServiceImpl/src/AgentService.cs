@@ -1,0 +1,425 @@
+using Cassia;
+using Quasavia.Telvino.AgentLib;
+using Quasavia.Telvino.TelvinoAgent.Common;
+using Quasavia.Telvino.ServiceContract;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.Text;
+
+namespace Quasavia.Telvino.AgentServiceImpl
+{
+  [ServiceBehavior(Namespace = "port.deskagent.telvino.quasavia.com", Name = "AgentServicePort")]
+  [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+  public class AgentService : IAgentService
+  {
+    private static readonly ITerminalServicesManager _manager = (ITerminalServicesManager) new TerminalServicesManager();
+    private static readonly object syncRoot = new object();
+    private static Log logger = Log.GetLogger("Agent.Service");
+
+    public string Version()
+    {
+      return Helper.ProductVersion;
+    }
+
+    public bool Ping()
+    {
+      AgentService.logger.Info("Ping received");
+      return true;
+    }
+
+    public string GetState(string sd, bool includeInstallationDetail)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "GetState", out result))
+        return "FailedAuthentication";
+      string format = "GetState(" + includeInstallationDetail.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+      string str = AgentHelper.GetFreshVdiAgentState((string) null, false).ToXml();
+      AgentService.logger.Info(format + "= " + str.Replace(Environment.NewLine, string.Empty));
+      return str;
+    }
+
+    public string ExecuteAndWait(string sd, string command, string parameters, string workingDir, string stdIn, int maxRunTimeInSeconds)
+    {
+      return "OK";
+    }
+
+    public CommandResult PutFile(string sd, string filePath, byte[] contents)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "PutFile", out result))
+        return result;
+      string directoryName = Path.GetDirectoryName(filePath);
+      if (string.IsNullOrEmpty(directoryName))                
+        filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath);                
+      else if (!Directory.Exists(directoryName))                
+        Directory.CreateDirectory(directoryName);
+      using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
+        fileStream.Write(contents, 0, contents.Length);
+      return CommandResult.OK;
+    }
+
+                public CommandResult PutTextFile(string sd, string filePath, string contents, bool append)
+                {
+                    CommandResult result;
+                    if (!Auth.IsValidFromVdiManager(sd, "PutTextFile", out result))
+                        return result;
+                    string directoryName = Path.GetDirectoryName(filePath);
+                    if (string.IsNullOrEmpty(directoryName))
+                        filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath);
+                    else if (!Directory.Exists(directoryName))
+                        Directory.CreateDirectory(directoryName);
+
+                    FileStream fileStream = new FileStream(filePath, !append ? FileMode.Create : FileMode.Append);
+                    AgentService.logger.Info("PutTextFile  {0} : {1} ", new object[]
+                    {
+                        filePath,
+                        contents
+                    });
+
+                    StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default);
+                    streamWriter.Write(contents);
+                    streamWriter.Close();
+                    fileStream.Close();
+                    return CommandResult.OK;
+                }
+
+    public CommandResult LogOffAllUsers(string sd)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "LogOffAllUsers", out result))
+        return result;
+      string format = "LogOffAllUsers( )";
+      AgentService.logger.Info(format);
+      ITerminalServer localServer = AgentService._manager.GetLocalServer();
+      var sessions = localServer.GetSessions();
+      AgentService.logger.Info("LogOff User .=======.. " + sessions);
+      foreach (ITerminalServicesSession servicesSession in (IEnumerable<ITerminalServicesSession>) sessions)
+      {
+        AgentService.logger.Info("LogOff User .=======.. " + servicesSession);
+        AgentService.logger.Info("session.ClientIPAddress=======.. " + servicesSession.ClientIPAddress);
+        if (servicesSession.ClientIPAddress != null)
+        {
+          AgentService.logger.Info("LogOff User .... " + servicesSession.UserAccount);
+          try
+          {
+            servicesSession.Logoff();
+          }
+          catch (Exception ex)
+          {
+            AgentService.logger.Error(ex.Message);
+          }
+        }
+      }
+      return CommandResult.OK;
+    }
+
+    public CommandResult DisconnectAllUsers(string sd)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "DisconnectAllUsers", out result))
+        return result;
+      string format = "DisconnectAllUsers()";
+      AgentService.logger.Info(format);
+      foreach (ITerminalServicesSession servicesSession in (IEnumerable<ITerminalServicesSession>) AgentService._manager.GetLocalServer().GetSessions())
+      {
+        if (servicesSession.ClientIPAddress != null)
+        {
+          AgentService.logger.Info("disconnect .... " + servicesSession.ClientIPAddress);
+          try
+          {
+            servicesSession.Disconnect();
+          }
+          catch (Exception ex)
+          {
+            AgentService.logger.Error(ex.Message);
+          }
+        }
+      }
+      AgentService.logger.Info(format + "=" + (object) CommandResult.OK);
+      return CommandResult.OK;
+    }
+
+    public CommandResult RedirectUsb(string sd, bool enabled)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "RedirectUsb", out result))
+        return result;
+      return CommandResult.OK;
+    }
+
+    public CommandResult RedirectPrinter(string sd, bool enabled)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "RedirectPrinter", out result))
+        return result;
+      return CommandResult.OK;
+    }
+
+    public CommandResult SysPrep(string sd, bool copyProfile, string productKey)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "SysPrep", out result))
+        return result;
+      throw new NotImplementedException();
+    }
+
+    public CommandResult VdiPrep(string sd, string adminName, string password, string computerName, bool withPvd)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "VdiPrep", out result))
+        return result;
+      if (!Auth.DecryptParameter(adminName, "VdiPrep", out adminName))
+        return CommandResult.FailedAuthentication;
+      if (!Auth.DecryptParameter(password, "VdiPrep", out password))
+        return CommandResult.FailedAuthentication;
+            string format = "VdiPrep(" + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + computerName.AsString() + "," + withPvd.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue((WorkTask) new PrepareTask()
+      {
+        Mode = PreparerMode.VdiPrep,
+        AdminName = adminName,
+        Password = password,
+        ComputerName = computerName
+      });
+      AgentService.logger.Info(format + "=" + (object) commandResult);
+      return commandResult;
+    }
+
+    public CommandResult JoinDomain(string sd, string domainName, string orgUnit, string adminName, string password, bool enableFastRefresh)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "JoinDomain", out result))
+        return result;
+      AgentService.logger.Info("JoinDomain( ) ");
+      if (domainName != null)
+        AgentService.logger.Info("domainName " + domainName);
+      if (orgUnit != null)
+        AgentService.logger.Info("orgUnit " + orgUnit);
+      if (!Auth.DecryptParameter(adminName, "JoinDomain", out adminName))
+      {
+            AgentService.logger.Info("DecryptParameter(adminName) = false");
+        return CommandResult.FailedAuthentication;
+      }
+      if (!Auth.DecryptParameter(password, "JoinDomain", out password))
+      {
+            AgentService.logger.Info("DecryptParameter(password) = false");
+        return CommandResult.FailedAuthentication;
+      }
+        string format = "JoinDomain(" + domainName.AsString() + ", " + orgUnit.AsString() + ", " + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + enableFastRefresh.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+      AgentService.logger.Info("begin Helper.Queue " + format);
+      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+      {
+        Mode = DomainerMode.JoinDomain,
+        Name = domainName,
+        OrgUnit = orgUnit,
+        AdminName = adminName,
+        Password = password,
+        EnableFastRefresh = enableFastRefresh
+      });
+      AgentService.logger.Info(format + "=" + (object) commandResult);
+      return commandResult;
+    }
+
+    public CommandResult JoinWorkgroup(string sd, string workGroupName, bool enableFastRefresh)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "JoinWorkgroup", out result))
+        return result;
+            string format = "JoinWorkgroup(" + workGroupName.AsString() + ", " + enableFastRefresh.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+      {
+        Mode = DomainerMode.JoinWorkgroup,
+        Name = workGroupName,
+        EnableFastRefresh = enableFastRefresh
+      });
+      AgentService.logger.Info(format + "=" + (object) commandResult);
+      return commandResult;
+    }
+
+    public CommandResult Execute(string sd, string command, string parameters, string workingDir, string stdIn, int maxRunTimeInSeconds, string commandId)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "Execute", out result))
+        return result;
+      return CommandResult.OK;
+    }
+
+    public CommandResult SetComputerName(string sd, string newComputerName, bool reArm, bool forceReboot)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "SetComputerName", out result))
+        return result;
+      string format = "SetComputerName(" + newComputerName.AsString() + ", " + reArm.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+      {
+        Mode = DomainerMode.Rename,
+        Name = newComputerName,
+        Rearm = reArm,
+        ForceReboot = forceReboot
+      });
+      AgentService.logger.Info(format + "= " + (object) commandResult);
+      return commandResult;
+    }
+
+            public CommandResult RestartSelf(string sd, bool upgradeFirst)
+            {
+                AgentService.logger.Info("AgentService.RestartSelf");
+                CommandResult result = CommandResult.Error;
+                if (!Auth.IsValidFromVdiManager(sd, "RestartSelf", out result))
+                    return result;
+                string format = "RestartSelf(" + upgradeFirst.ToString((IFormatProvider)CultureInfo.InvariantCulture) + ")";
+                if (!upgradeFirst)
+                {
+                    result = Helper.Queue((WorkTask)new RestarterTask()
+                    {
+                        ProcessName = Process.GetCurrentProcess().ProcessName
+                    });
+                    AgentService.logger.Info(format + "= " + (object)result);
+                    return result;
+                }
+                lock (AgentService.syncRoot)
+                { 
+                    if (RegistrySettings.InstanceID.NotEmpty() && WebHelper.Manager.IP.NotEmpty())
+                    {
+                        Helper.TerminateProcess("DpAgent");
+                        string url = "http://" + WebHelper.Manager.IP + "/downloads/DpAgent.exe";
+                        string destFileName = Environment.ExpandEnvironmentVariables("%TEMP%\\DpAgent.exe");
+                        AgentService.logger.Info(url);
+                        if (Helper.DownloadFile(url, destFileName))
+                        {
+                            AgentRunResult agentRunResult = (AgentRunResult)null;
+                            string parameters = "--action=upgradeMonitor --silent";
+                            agentRunResult = Helper.Run(destFileName, parameters, (string)null, (Identity)null, (string)null, (CLog)null, -1, (string)null, (string)null, false);
+                            Helper.DeleteFile(destFileName);
+                            if (agentRunResult != null && agentRunResult.exitCode == 0)
+                                result = CommandResult.OK;
+                        }
+                        else
+                            AgentService.logger.Info("DownloadFile({0},{1}) failed", new object[2]
+                            {
+                                (object) url,
+                                (object) destFileName
+                            });
+                    }
+                    AgentService.logger.Info(format + "=" + (object)result);
+                    return result;
+                }
+            }
+
+            public CommandResult RestartService(string sd, string serviceName)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "RestartService", out result))
+        return result;
+            string format = "RestartService(" + serviceName.AsString() + ")";
+      Helper.StopService(serviceName);
+      Helper.StartService(serviceName);
+      CommandResult commandResult = !Helper.IsServiceRunning(serviceName) ? CommandResult.Error : CommandResult.OK;
+      AgentService.logger.Info(format + "=" + (object) commandResult);
+      return commandResult;
+    }
+
+    public CommandResult StopService(string sd, string serviceName)
+    {
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "StopService", out result))
+        return result;
+            string format = "StopService(" + serviceName.AsString() + ")";
+      Helper.StopService(serviceName);
+      CommandResult commandResult = !Helper.IsServiceRunning(serviceName) ? CommandResult.OK : CommandResult.Error;
+      AgentService.logger.Info(format + "=" + (object) commandResult);
+      return commandResult;
+    }
+
+    public CommandResult Destroy(string sd)
+    {
+      AgentService.logger.Info("Destroy received");
+      CommandResult result;
+      try
+      {
+        if (!Auth.IsValidFromVdiManager(sd, "Destroy", out result))
+          return result;
+      }
+      catch (Exception ex)
+      {
+        AgentService.logger.Info(ex.Message);
+      }
+      string format = "Destroy()";
+      CommandResult commandResult = Helper.Queue((WorkTask) new DestroyerTask());
+      AgentService.logger.Info(format + "= " + (object) commandResult);
+      return commandResult;
+    }
+
+    public Stream GetFile(string sd, string filePath)
+    {
+            string format = "GetFile(" + filePath.AsString() + ")";
+      AgentService.logger.Info(format);
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "GetFile", out result))
+      {
+        if (result == CommandResult.FailedAuthentication)
+        {
+          AgentService.logger.Info("JYAuthenticationException");
+          throw new JYAuthenticationException();
+        }
+        if (result == CommandResult.MissingHypervisorTools)
+        {
+          AgentService.logger.Info("JYMissingHypervisorToolsException");
+          throw new JYMissingHypervisorToolsException();
+        }
+      }
+      Stream stream1 = (Stream) null;
+      filePath = Environment.ExpandEnvironmentVariables(filePath);
+      if (File.Exists(filePath))
+                stream1 = (Stream)new MemoryStream(File.ReadAllBytes(filePath))
+                {
+                    Position = 0L
+                };
+      AgentService.logger.Info(format + "=" + (stream1 != null ? "stream" : "null"));
+      return stream1;
+    }
+
+    public CommandResult DisablePasswordChange(string sd, bool enabled)
+    {
+          CommandResult result;
+          if (!Auth.IsValidFromVdiManager(sd, "DisablePasswordChange", out result))
+              return result;
+            string format = "DisablePasswordChange(" + enabled.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+          RegistrySettings.DisablePasswordChange = enabled ? 1 : 0;
+          CommandResult commandResult = CommandResult.OK;
+          AgentService.logger.Info(format + "=" + (object) commandResult);
+          return commandResult;
+    }
+
+          public CommandResult SetData(string sd,string instanceid,string serverIp,string type) 
+     {
+        string log = "SetData(" + instanceid + serverIp + type;
+    	AgentService.logger.Info(log);
+        if (WebHelper.Manager.IP != serverIp)
+        {
+           AgentService.logger.Info("update serverId:from {0} to {1}", WebHelper.Manager.IP, serverIp);
+           WebHelper.Manager.IP = serverIp;
+         }
+        String oldInstanceId = RegistrySettings.InstanceID;
+        if (oldInstanceId != instanceid)
+        {
+        	                                AgentService.logger.Info("update InstanceID:from {0} to {1}",  oldInstanceId ,instanceid);
+                                            RegistrySettings.InstanceID = instanceid;
+      	}
+          
+        RegistrySettings.AgentLastAction = "VdiPrep";
+      	AgentService.logger.Info("update AgentLastAction = VdiPrep");
+      	
+     	Message message = WebHelper.Agent.ContinueLastAfterReboot();
+        if (message != null)
+        {
+          Helper.Queue((WorkTask) new PingerTask(message, true));
+        }
+        return CommandResult.OK;
+    }
+  }
+}

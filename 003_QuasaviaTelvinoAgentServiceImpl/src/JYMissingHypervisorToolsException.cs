@@ -1,0 +1,11 @@
+using System;
+
+namespace Quasavia.Telvino.AgentServiceImpl
+{
+  internal class JYMissingHypervisorToolsException : Exception
+  {
+    public JYMissingHypervisorToolsException()
+    {
+    }
+  }
+}
