@@ -28,9 +28,9 @@ namespace Quasavia.Telvino.TelvinoMonitor
             // Sets the TLS protocol for the whole process before any network use.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
 
-            // Run from a console, this handles the command-line switches; started by the SCM, it
-            // runs as a service.
-            if (Environment.UserInteractive)
+            // Run from a console, or given switches, this handles the command-line switches;
+            // started by the service host, it runs as a service.
+            if (Environment.UserInteractive || args.Length > 0)
             {
                 ConfigureService(args);
             }

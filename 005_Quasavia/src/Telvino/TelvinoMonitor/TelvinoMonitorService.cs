@@ -44,8 +44,8 @@ namespace Quasavia.Telvino.TelvinoMonitor
             if (!IsSimulated)
             {
                 // Only valid when running under the service control manager, so it is skipped in
-                // debug mode. This asks for 90 seconds more to start.
-                RequestAdditionalTime(90000);
+                // debug mode. This asks for 90 seconds more to start; Mono's service host lacks it.
+                try { RequestAdditionalTime(90000); } catch (NotImplementedException) { }
             }
 
             ServiceRunning = true;
