@@ -30,7 +30,21 @@ namespace Quasavia.Telvino.AgentLib
         Skipped = 5,    
         Failure = 6,   
         UnhandledException = 7,    
-        Exception = 8
+        Exception = 8,
+        Completed = 9,
+        Failed = 10,
+        Queued = 11,
+        Aborted = 12,
+        MaxAttempts = 13
+    }
+    /// <summary>
+    /// The final action a task asked for: a restart or shutdown that is still on its way.
+    /// </summary>
+    public enum WaitingState
+    {
+        Nothing = 0,
+        Restart = 1,
+        Shutdown = 2
     }
 
 }

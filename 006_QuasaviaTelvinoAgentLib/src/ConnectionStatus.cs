@@ -44,6 +44,13 @@ namespace Quasavia.Telvino.AgentLib
         /// commands.
         /// </summary>
         AboveMaxKnownValue = 20,
+        Success = 21,
+        GetAgentState = 22,
+        /// <summary>
+        /// Sits above the real commands, so that Agent.ContinueLastAfterReboot reports only
+        /// values between Unknown and Reboot.
+        /// </summary>
+        Reboot = 23,
         /// <summary>
         /// Kept well apart from the sequential range.
         /// </summary>

@@ -1,4 +1,3 @@
-using Quasavia.Telvino.AgentLib.Properties;
 using Quasavia.Telvino.ServiceContract;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using System.ServiceModel;
-using Quasavia.Telvino.AgentServiceContract;
+using Quasavia.Telvino.ServiceContract;
 using System.Management.Automation;
 using System.IO;
 using System.Collections.ObjectModel;

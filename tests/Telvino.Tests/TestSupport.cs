@@ -38,6 +38,29 @@ namespace Telvino.Tests
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
         }
 
+        public const string AgentKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Telvino\Agent";
+
+        public static void SetAgentValue(string name, string value)
+        {
+            Microsoft.Win32.Registry.SetValue(AgentKey, name, value);
+        }
+
+        /// <summary>
+        /// A %ProgramFiles% with the Qemu guest agent, so that HypervisorTools finds its tools and
+        /// reads the agent's values from the registry, and an instance id of its own.
+        /// </summary>
+        public static string UseHypervisorTools()
+        {
+            var programFiles = NewTempDir();
+            Directory.CreateDirectory(Path.Combine(programFiles, "Qemu-ga"));
+            File.WriteAllText(Path.Combine(programFiles, "Qemu-ga", "qemu-ga.exe"), string.Empty);
+            Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+            var instanceId = Guid.NewGuid().ToString();
+            SetAgentValue("jieyuninstanceid", instanceId);
+            Quasavia.Telvino.AgentLib.HypervisorTools.ClearKnownValues();
+            return instanceId;
+        }
+
         public static string Out(string project, string file = null)
         {
             var folder = Path.Combine(RepoRoot, "out", project);

@@ -86,7 +86,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
         /// Builds a report with identity and message but a null State, for replies that carry no
         /// desktop state.
         /// </summary>
-        public static AgentInfo GetEmptyVdiAgentState(CommandExecuted action, CommandResult status, string reason)
+        public static AgentInfo GetEmptyVdiAgentState(CommandExecuted action, CommandResult status, string reason = null)
         {
             Identity id = Identity.GetExplorerIdentity();
 
@@ -249,7 +249,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
         }
 
         /// <summary>
-        /// Reports GetState/AgentStart unless a stored action between Undefined and Reboot is
+        /// Reports GetState/AgentStart unless a stored action between Unknown and Reboot is
         /// found; in that case the stored action is reported instead. It always marks the agent
         /// started, which releases the waiters.
         /// </summary>
@@ -266,9 +266,9 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
 
             CommandExecuted lastAct = getLastAction();
 
-            // Only enum values strictly between Undefined and Reboot are reported, so this depends
+            // Only enum values strictly between Unknown and Reboot are reported, so this depends
             // on the order of CommandExecuted.
-            if (lastAct > CommandExecuted.Undefined && lastAct < CommandExecuted.Reboot)
+            if (lastAct > CommandExecuted.Unknown && lastAct < CommandExecuted.Reboot)
             {
                 message.action = lastAct.ToString();
                 switch (lastAct)

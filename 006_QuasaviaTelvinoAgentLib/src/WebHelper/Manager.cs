@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text.RegularExpressions;
 using Quasavia.Telvino.AgentLib;
-using Quasavia.Telvino.AgentLib.Properties;
 using Quasavia.Telvino.ServiceContract;
 
 
@@ -70,7 +69,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
 
                     if (val.NotEmpty())
                     {
-                        string sipaddr = Blender.Token(val, 3, "/");
+                        string sipaddr = Blender.Token(val, 4, "/");
                         if (sipaddr.NotEmpty())
                         {
                             IP = sipaddr;
@@ -137,6 +136,14 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                     return null;
                 }
             }
+        }
+
+        /// <summary>
+        /// Reports with the normal three attempts.
+        /// </summary>
+        public static bool updateState(AgentInfo agentStateToReport)
+        {
+            return updateState(agentStateToReport, 3);
         }
 
         /// <summary>
@@ -435,7 +442,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                         // changed in between.
                         manager = getAgentListenerClient(Endpoint);
 
-                        TimeSpan span = new TimeSpan(0, 0, Properties.Settings.Default.PingTimeout);
+                        TimeSpan span = new TimeSpan(0, 0, Settings.Default.PingTimeout);
 
                         manager.Endpoint.Binding.SendTimeout = span;
                         manager.Endpoint.Binding.CloseTimeout = span;
