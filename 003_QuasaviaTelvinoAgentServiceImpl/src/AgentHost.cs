@@ -1,4 +1,5 @@
 using Quasavia.Telvino.AgentLib;
+using WebHelper = Quasavia.Telvino.AgentLib.WebHelper;
 using Quasavia.Telvino.ServiceContract;
 using System;
 using System.Diagnostics;

@@ -1,5 +1,6 @@
 using Cassia;
 using Quasavia.Telvino.AgentLib;
+using WebHelper = Quasavia.Telvino.AgentLib.WebHelper;
 using Quasavia.Telvino.TelvinoAgent.Common;
 using Quasavia.Telvino.ServiceContract;
 using System;
@@ -45,7 +46,11 @@ namespace Quasavia.Telvino.AgentServiceImpl
 
     public string ExecuteAndWait(string sd, string command, string parameters, string workingDir, string stdIn, int maxRunTimeInSeconds)
     {
-      return "OK";
+      CommandResult result;
+      if (!Auth.IsValidFromVdiManager(sd, "ExecuteAndWait", out result))
+        return "FailedAuthentication";
+      AgentRunResult runResult = Helper.Run(command, parameters, workingDir, (Identity) null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1);
+      return runResult != null ? runResult.ToXml() : CommandResult.Failed.ToString();
     }
 
     public CommandResult PutFile(string sd, string filePath, byte[] contents)
@@ -165,7 +170,14 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "SysPrep", out result))
         return result;
-      throw new NotImplementedException();
+      CommandResult commandResult = Helper.Queue((WorkTask) new PrepareTask()
+      {
+        Mode = PreparerMode.SysPrep,
+        CopyProfile = copyProfile,
+        ProductKey = productKey
+      });
+      AgentService.logger.Info("SysPrep(" + copyProfile.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")=" + (object) commandResult);
+      return commandResult;
     }
 
     public CommandResult VdiPrep(string sd, string adminName, string password, string computerName, bool withPvd)
@@ -256,7 +268,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
       string format = "SetComputerName(" + newComputerName.AsString() + ", " + reArm.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
       CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
       {
-        Mode = DomainerMode.Rename,
+        Mode = DomainerMode.SetComputerName,
         Name = newComputerName,
         Rearm = reArm,
         ForceReboot = forceReboot

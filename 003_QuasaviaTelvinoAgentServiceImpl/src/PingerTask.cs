@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Quasavia.Telvino.AgentLib;
+using WebHelper = Quasavia.Telvino.AgentLib.WebHelper;
 using Quasavia.Telvino.TelvinoAgent.Common;
 using Quasavia.Telvino.ServiceContract;
 

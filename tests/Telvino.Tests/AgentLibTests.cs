@@ -13,16 +13,10 @@ namespace Telvino.Tests
     {
         private readonly string instanceId = TestSupport.UseHypervisorTools();
 
-        /// <summary>An sd as the manager builds it: 5 characters, then the instance id.</summary>
-        internal static string NewSd(string action, string instanceId)
-        {
-            return Crypto.Encrypt(Guid.NewGuid().ToString("N").Substring(0, 5) + instanceId, Auth.GetPassPhrase(action, instanceId));
-        }
-
         [Fact]
         public void AValidSdPassesOnce()
         {
-            var sd = NewSd("GetState", instanceId);
+            var sd = TestSupport.NewSd("GetState", instanceId);
             CommandResult first, second;
 
             Assert.True(Auth.IsValidFromVdiManager(sd, "GetState", out first));
@@ -36,8 +30,8 @@ namespace Telvino.Tests
         {
             var rejected = new[]
             {
-                NewSd("GetState", Guid.NewGuid().ToString()),
-                NewSd("PutFile", instanceId),
+                TestSupport.NewSd("GetState", Guid.NewGuid().ToString()),
+                TestSupport.NewSd("PutFile", instanceId),
                 new string('A', 29),
                 new string('A', 201),
                 Crypto.Encrypt("nothing of this instance", "another phrase")
@@ -58,7 +52,7 @@ namespace Telvino.Tests
             HypervisorTools.ClearKnownValues();
             CommandResult result;
 
-            Assert.False(Auth.IsValidFromVdiManager(NewSd("GetState", instanceId), "GetState", out result));
+            Assert.False(Auth.IsValidFromVdiManager(TestSupport.NewSd("GetState", instanceId), "GetState", out result));
             Assert.Equal(CommandResult.UninstalledHypervisor, result);
             Assert.Equal(CommandResult.MissingHypervisorTools, result);
         }

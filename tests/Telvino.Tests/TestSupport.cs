@@ -61,6 +61,32 @@ namespace Telvino.Tests
             return instanceId;
         }
 
+        /// <summary>An sd as the manager builds it: 5 characters, then the instance id.</summary>
+        public static string NewSd(string action, string instanceId)
+        {
+            return CoreCom.HyperVUtil.Crypto.Encrypt(Guid.NewGuid().ToString("N").Substring(0, 5) + instanceId,
+                Quasavia.Telvino.AgentLib.Auth.GetPassPhrase(action, instanceId));
+        }
+
+        /// <summary>
+        /// A registry for another process (Mono keeps it in files under MONO_REGISTRY_PATH) that
+        /// holds these values of the agent's key.
+        /// </summary>
+        public static string NewAgentRegistry(params string[] namesAndValues)
+        {
+            var registry = NewTempDir();
+            var key = Path.Combine(registry, "LocalMachine", "software", "telvino", "agent");
+            Directory.CreateDirectory(key);
+            var values = new System.Xml.Linq.XElement("values");
+            for (var i = 0; i < namesAndValues.Length; i += 2)
+            {
+                values.Add(new System.Xml.Linq.XElement("value", new System.Xml.Linq.XAttribute("name", namesAndValues[i]),
+                    new System.Xml.Linq.XAttribute("type", "string"), namesAndValues[i + 1]));
+            }
+            values.Save(Path.Combine(key, "values.xml"));
+            return registry;
+        }
+
         public static string Out(string project, string file = null)
         {
             var folder = Path.Combine(RepoRoot, "out", project);

@@ -1,0 +1,19 @@
+# Sourced before a run (`source env.sh`): the environment that stands in for the Windows host.
+# Scratch folders and Mono's registry live under $TELVINO_RUN (default /tmp/telvino).
+telvino_root=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
+export TELVINO_RUN=${TELVINO_RUN:-/tmp/telvino}
+export MONO_IOMAP=all
+export WINDIR=$telvino_root/stubs/windows
+export PATH=$telvino_root/stubs/bin:$telvino_root/.tools:$PATH
+export MONO_REGISTRY_PATH=$TELVINO_RUN/registry
+export ProgramFiles=$TELVINO_RUN/ProgramFiles
+export TEMP=$TELVINO_RUN/temp
+export TERMINAL_SESSIONS_FILE=$TELVINO_RUN/sessions.txt
+export SHUTDOWN_LOG=$TELVINO_RUN/shutdown.log
+export DPAGENT_LOG=$TELVINO_RUN/dpagent.log
+# The Qemu guest agent, so that the agent reads its values from its own registry key.
+mkdir -p "$ProgramFiles/Qemu-ga" "$TEMP" && touch "$ProgramFiles/Qemu-ga/qemu-ga.exe"
+# The manager's address (this machine) and this desktop's instance id, where the agent reads them.
+[ -e "$MONO_REGISTRY_PATH" ] || csharp -e 'var key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Telvino\Agent";
+Microsoft.Win32.Registry.SetValue(key, "serverip", "127.0.0.1");
+Microsoft.Win32.Registry.SetValue(key, "jieyuninstanceid", "desk-0001");'
