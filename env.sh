@@ -16,4 +16,4 @@ mkdir -p "$ProgramFiles/Qemu-ga" "$TEMP" && touch "$ProgramFiles/Qemu-ga/qemu-ga
 # The manager's address (this machine) and this desktop's instance id, where the agent reads them.
 [ -e "$MONO_REGISTRY_PATH" ] || csharp -e 'var key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Telvino\Agent";
 Microsoft.Win32.Registry.SetValue(key, "serverip", "127.0.0.1");
-Microsoft.Win32.Registry.SetValue(key, "jieyuninstanceid", "desk-0001");'
+Microsoft.Win32.Registry.SetValue(key, "jieyuninstanceid", "telvino-desk-0001");'

@@ -31,22 +31,12 @@ namespace Telvino.Tests
             TestSupport.CopyFolder(TestSupport.Out("TelvinoAgent"), agentDir);
             TestSupport.CompileExe("class FailingPrepare { static int Main() { System.Console.WriteLine(\"Join workgroup failed\"); return 5003; } }",
                 Path.Combine(agentDir, "VDIPrepare.exe"));
-            var programFiles = Path.Combine(Root, "ProgramFiles");
-            Directory.CreateDirectory(Path.Combine(programFiles, "Qemu-ga"));
-            File.WriteAllText(Path.Combine(programFiles, "Qemu-ga", "qemu-ga.exe"), string.Empty);
-            var env = new Dictionary<string, string>
-            {
-                { "MONO_REGISTRY_PATH", TestSupport.NewAgentRegistry("serverip", "127.0.0.1", "jieyuninstanceid", InstanceId) },
-                { "ProgramFiles", programFiles },
-                { "TEMP", Root },
-                { "TERMINAL_SESSIONS_FILE", SessionsFile }
-            };
+            var env = TestSupport.DesktopEnv(Root, InstanceId);
+            env["TERMINAL_SESSIONS_FILE"] = SessionsFile;
 
-            manager = TestSupport.Start("mono", "TelvinoManager.exe listen", TestSupport.Out("TelvinoManager"));
-            manager.OutputDataReceived += (sender, e) => { lock (managerOutput) managerOutput.AppendLine(e.Data); };
-            manager.BeginOutputReadLine();
+            manager = TestSupport.StartReading("mono", "TelvinoManager.exe listen", TestSupport.Out("TelvinoManager"), null, managerOutput);
             lockFile = Path.Combine(Root, "agent.lock");
-            agent = TestSupport.Start("mono-service", "--no-daemon -l:" + lockFile + " TelvinoAgent.exe", agentDir, env);
+            agent = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoAgent.exe", agentDir, env);
             WaitForReport("GetState,Success,AgentStart");
         }
 

@@ -154,7 +154,7 @@ class FakeWorker {
         {
             var bin = InstallMonitor();
             var lockFile = Path.Combine(root, "monitor.lock");
-            using (var host = TestSupport.Start("mono-service", "--no-daemon -l:" + lockFile + " TelvinoMonitor.exe", bin, MonitorEnv()))
+            using (var host = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoMonitor.exe", bin, MonitorEnv()))
             {
                 TestSupport.WaitUntil(() => WorkerRuns().Count == 1, what: "the worker");
                 var worker = WorkerRuns()[0];

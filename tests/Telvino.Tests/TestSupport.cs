@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -51,14 +52,34 @@ namespace Telvino.Tests
         /// </summary>
         public static string UseHypervisorTools()
         {
-            var programFiles = NewTempDir();
-            Directory.CreateDirectory(Path.Combine(programFiles, "Qemu-ga"));
-            File.WriteAllText(Path.Combine(programFiles, "Qemu-ga", "qemu-ga.exe"), string.Empty);
-            Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+            Environment.SetEnvironmentVariable("ProgramFiles", NewProgramFiles());
             var instanceId = Guid.NewGuid().ToString();
             SetAgentValue("jieyuninstanceid", instanceId);
             Quasavia.Telvino.AgentLib.HypervisorTools.ClearKnownValues();
             return instanceId;
+        }
+
+        private static string NewProgramFiles()
+        {
+            var programFiles = NewTempDir();
+            Directory.CreateDirectory(Path.Combine(programFiles, "Qemu-ga"));
+            File.WriteAllText(Path.Combine(programFiles, "Qemu-ga", "qemu-ga.exe"), string.Empty);
+            return programFiles;
+        }
+
+        /// <summary>
+        /// The environment of an agent or worker process: the hypervisor tools, the manager at
+        /// 127.0.0.1 and the instance id in a registry of its own, and root as %TEMP%.
+        /// </summary>
+        public static Dictionary<string, string> DesktopEnv(string root, string instanceId)
+        {
+            return new Dictionary<string, string>
+            {
+                { "MONO_REGISTRY_PATH", NewAgentRegistry("serverip", "127.0.0.1", "jieyuninstanceid", instanceId) },
+                { "ProgramFiles", NewProgramFiles() },
+                { "TEMP", root },
+                { "DPAGENT_LOG", Path.Combine(root, "dpagent.log") }
+            };
         }
 
         /// <summary>An sd as the manager builds it: 5 characters, then the instance id.</summary>
@@ -143,6 +164,23 @@ namespace Telvino.Tests
                 }
             }
             return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Starts a program that runs on, reading its output as it comes into output, if given.
+        /// </summary>
+        public static Process StartReading(string file, string arguments, string workingDir, IDictionary<string, string> env = null, StringBuilder output = null)
+        {
+            var process = Start(file, arguments, workingDir, env);
+            DataReceivedEventHandler collect = (sender, e) =>
+            {
+                if (output != null) lock (output) output.AppendLine(e.Data);
+            };
+            process.OutputDataReceived += collect;
+            process.ErrorDataReceived += collect;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
 
         public static ProcessResult Run(string file, string arguments, string workingDir = null, IDictionary<string, string> env = null, int timeoutMs = 120000)
