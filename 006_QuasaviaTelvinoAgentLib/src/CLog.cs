@@ -8,7 +8,7 @@ namespace Quasavia.Telvino.AgentLib
     /// </summary>
     public class CLog
     {
-        public const string Mask = "*******";
+        private const string Mask = "*******";
         private static readonly HashSet<string> Secrets = new HashSet<string>();
 
         public static void ToScrub(string secret)
