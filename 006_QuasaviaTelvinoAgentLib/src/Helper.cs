@@ -318,33 +318,30 @@ namespace Quasavia.Telvino.AgentLib
 
         public static void StartService(string serviceName)
         {
-            try
-            {
-                using (var service = new ServiceController(serviceName))
-                {
-                    service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
-                }
-            }
-            catch (Exception ex)
-            {
-                LogError("Helper.StartService(" + serviceName + ")", ex);
-            }
+            ControlService(serviceName, true);
         }
 
         public static void StopService(string serviceName)
+        {
+            ControlService(serviceName, false);
+        }
+
+        /// <summary>
+        /// Starts or stops the service and waits up to 30 seconds for it; failures are logged.
+        /// </summary>
+        private static void ControlService(string serviceName, bool start)
         {
             try
             {
                 using (var service = new ServiceController(serviceName))
                 {
-                    service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    if (start) service.Start(); else service.Stop();
+                    service.WaitForStatus(start ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
             }
             catch (Exception ex)
             {
-                LogError("Helper.StopService(" + serviceName + ")", ex);
+                LogError("Helper." + (start ? "StartService(" : "StopService(") + serviceName + ")", ex);
             }
         }
 
