@@ -11,6 +11,7 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Text;
+using System.Threading;
 
 namespace Quasavia.Telvino.AgentServiceImpl
 {
@@ -49,8 +50,11 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "ExecuteAndWait", out result))
         return "FailedAuthentication";
+      string format = "ExecuteAndWait(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ")";
       AgentRunResult runResult = Helper.Run(command, parameters, workingDir, (Identity) null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1);
-      return runResult != null ? runResult.ToXml() : CommandResult.Failed.ToString();
+      string str = runResult != null ? runResult.ToXml() : CommandResult.Failed.ToString();
+      AgentService.logger.Info(format + "=" + str.Replace(Environment.NewLine, string.Empty));
+      return str;
     }
 
     public CommandResult PutFile(string sd, string filePath, byte[] contents)
@@ -257,6 +261,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "Execute", out result))
         return result;
+      string format = "Execute(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ", " + commandId.AsString() + ")";
+      ThreadPool.QueueUserWorkItem(notUsed => Helper.Run(command, parameters, workingDir, (Identity) null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1, commandId, (string) null, true));
+      AgentService.logger.Info(format + "=" + (object) CommandResult.OK);
       return CommandResult.OK;
     }
 

@@ -52,7 +52,7 @@ namespace Quasavia.Telvino.AgentLib
         /// </summary>
         public static CommandResult Queue(WorkTask task)
         {
-            if (task == null || !task.WillRun())
+            if (!task.WillRun())
             {
                 return CommandResult.Failed;
             }
@@ -362,7 +362,7 @@ namespace Quasavia.Telvino.AgentLib
         /// </summary>
         public static void TakeABreak(int milliseconds, int variance)
         {
-            Thread.Sleep(Math.Max(0, milliseconds) + Randomizer.Next(Math.Max(1, variance)));
+            Thread.Sleep(milliseconds + Randomizer.Next(variance));
         }
 
         /// <summary>

@@ -7,7 +7,8 @@ namespace Quasavia.Telvino.AgentLib
 {
     /// <summary>
     /// Prepares the desktop image through VDIPrepare, as DomainerTask joins it: a failure is
-    /// reported to the manager, a success is kept for after the reboot it asks for.
+    /// reported to the manager, a success is kept for after the reboot, which VdiPrep asks for
+    /// and a SysPrep leaves to the shutdown of the sealed image.
     /// </summary>
     public class PrepareTask : WorkTask
     {
@@ -70,7 +71,10 @@ namespace Quasavia.Telvino.AgentLib
                 {
                     GoResult = WorkTaskStatus.SurviveReboot;
                     Agent.SurviveUntilReboot(Command);
-                    Helper.RestartComputer(true);
+                    if (Mode == PreparerMode.VdiPrep)
+                    {
+                        Helper.RestartComputer(true);
+                    }
                 }
                 else
                 {

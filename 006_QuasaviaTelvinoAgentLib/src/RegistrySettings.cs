@@ -302,7 +302,8 @@ namespace Quasavia.Telvino.AgentLib
             return false;
         }
         /// <summary>
-        /// Read through the hypervisor tools and written to the agent key as "ServerIP".
+        /// Read through the hypervisor tools and written to the agent key as "serverip", the name
+        /// that is read.
         /// </summary>
         public static string ServerIp
         {
@@ -323,7 +324,7 @@ namespace Quasavia.Telvino.AgentLib
             {
                 try
                 {
-                    TelvinoAgent_Set("ServerIP", value); 
+                    TelvinoAgent_Set("serverip", value); 
                 }
                 catch (Exception e)
                 {

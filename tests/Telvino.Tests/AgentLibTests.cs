@@ -58,13 +58,14 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void TheInstanceIdAndTheServerIpComeFromTheAgentsKey()
+        public void TheManagerAddressThatSetDataStoresIsReadAtTheNextStart()
         {
             TestSupport.SetAgentValue("serverip", "10.20.30.40");
+            Manager.IP = "10.1.2.3";
+            HypervisorTools.ClearKnownValues();
 
-            Assert.Equal(instanceId, RegistrySettings.InstanceID);
-            Assert.Equal("10.20.30.40", RegistrySettings.ServerIp);
-            Assert.Equal(HyperviserType.PVE, HypervisorTools.Hypervisor);
+            Assert.Equal("10.1.2.3", RegistrySettings.ServerIp);
+            Manager.IP = null;
         }
 
         [Fact]

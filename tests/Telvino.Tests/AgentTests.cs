@@ -19,25 +19,38 @@ namespace Telvino.Tests
         public readonly string InstanceId = Guid.NewGuid().ToString();
         public readonly string Root = TestSupport.NewTempDir();
         public readonly string SessionsFile;
+        public readonly string AgentDir;
+        public readonly string FailingPrepare;
+        public readonly Dictionary<string, string> Env;
         private readonly StringBuilder managerOutput = new StringBuilder();
         private readonly Process manager;
-        private readonly Process agent;
         private readonly string lockFile;
+        private Process agent;
 
         public AgentFixture()
         {
             SessionsFile = Path.Combine(Root, "sessions.txt");
-            var agentDir = Path.Combine(Root, "agent");
-            TestSupport.CopyFolder(TestSupport.Out("TelvinoAgent"), agentDir);
-            TestSupport.CompileExe("class FailingPrepare { static int Main() { System.Console.WriteLine(\"Join workgroup failed\"); return 5003; } }",
-                Path.Combine(agentDir, "VDIPrepare.exe"));
-            var env = TestSupport.DesktopEnv(Root, InstanceId);
-            env["TERMINAL_SESSIONS_FILE"] = SessionsFile;
+            AgentDir = Path.Combine(Root, "agent");
+            TestSupport.CopyFolder(TestSupport.Out("TelvinoAgent"), AgentDir);
+            FailingPrepare = TestSupport.CompileExe("class FailingPrepare { static int Main() { System.Console.WriteLine(\"Join workgroup failed\"); return 5003; } }",
+                Path.Combine(Root, "VDIPrepare.exe"));
+            File.Copy(FailingPrepare, Path.Combine(AgentDir, "VDIPrepare.exe"), true);
+            Env = TestSupport.DesktopEnv(Root, InstanceId);
+            Env["TERMINAL_SESSIONS_FILE"] = SessionsFile;
+            Env["SHUTDOWN_LOG"] = Path.Combine(Root, "shutdown.log");
 
             manager = TestSupport.StartReading("mono", "TelvinoManager.exe listen", TestSupport.Out("TelvinoManager"), null, managerOutput);
             lockFile = Path.Combine(Root, "agent.lock");
-            agent = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoAgent.exe", agentDir, env);
-            WaitForReport("GetState,Success,AgentStart");
+            try
+            {
+                StartAgent();
+                WaitForReport("GetState,Success,AgentStart");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public string ManagerOutput
@@ -45,9 +58,10 @@ namespace Telvino.Tests
             get { lock (managerOutput) return managerOutput.ToString(); }
         }
 
-        public void WaitForReport(string actionStatusValue)
+        /// <summary>Waits for the report in what the manager printed from the given length on.</summary>
+        public void WaitForReport(string actionStatusValue, int from = 0)
         {
-            TestSupport.WaitUntil(() => ManagerOutput.Contains("updateState " + actionStatusValue), 90000, actionStatusValue);
+            TestSupport.WaitUntil(() => ManagerOutput.Substring(from).Contains("updateState " + actionStatusValue), 90000, actionStatusValue);
         }
 
         public IAgentService Client()
@@ -60,10 +74,28 @@ namespace Telvino.Tests
             return TestSupport.NewSd(action, InstanceId);
         }
 
+        private void StartAgent()
+        {
+            agent = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoAgent.exe", AgentDir, Env);
+        }
+
+        /// <summary>Stops the agent through OnStop, as at a reboot, and starts it again.</summary>
+        public void Restart()
+        {
+            StopAgent();
+            StartAgent();
+        }
+
+        private void StopAgent()
+        {
+            if (File.Exists(lockFile)) TestSupport.Run("kill", File.ReadAllText(lockFile).Trim());
+            if (!agent.WaitForExit(30000)) agent.Kill();
+            File.Delete(lockFile);
+        }
+
         public void Dispose()
         {
-            TestSupport.Run("kill", File.ReadAllText(lockFile).Trim());
-            agent.WaitForExit(30000);
+            if (agent != null) StopAgent();
             manager.Kill();
         }
     }
@@ -71,6 +103,7 @@ namespace Telvino.Tests
     public class AgentTests : IClassFixture<AgentFixture>
     {
         private readonly AgentFixture agent;
+        private string ShutdownLog { get { return agent.Env["SHUTDOWN_LOG"]; } }
 
         public AgentTests(AgentFixture agent)
         {
@@ -139,6 +172,68 @@ namespace Telvino.Tests
 
             Assert.Equal(0, result.exitCode);
             Assert.Equal("input done\n", result.stdOut);
+        }
+
+        [Fact]
+        public void ExecuteRunsTheCommandInTheBackground()
+        {
+            var file = Path.Combine(agent.Root, "executed.txt");
+
+            Assert.Equal(CommandResult.OK, agent.Client().Execute(agent.Sd("Execute"), "sh", "-c \"cat > " + file + "\"", null, "ran", 30, "cmd-7"));
+
+            TestSupport.WaitUntil(() => File.Exists(file) && File.ReadAllText(file) == "ran", 30000, "the command");
+        }
+
+        [Fact]
+        public void ASucceededVdiPrepRestartsAndIsReportedAtTheNextStartWhileASysPrepAsksForNoRestart()
+        {
+            var prepare = Path.Combine(agent.AgentDir, "VDIPrepare.exe");
+            // Mono writes the registry to its files a few seconds after a change.
+            var values = Path.Combine(agent.Env["MONO_REGISTRY_PATH"], "LocalMachine", "software", "telvino", "agent", "values.xml");
+            Func<string, bool> stored = action => File.ReadAllText(values).Contains(">" + action + "<");
+            File.Copy(TestSupport.Out("TelvinoAgent", "VDIPrepare.exe"), prepare, true);
+            try
+            {
+                Assert.Equal(CommandResult.Running, agent.Client().SysPrep(agent.Sd("SysPrep"), false, ""));
+                TestSupport.WaitUntil(() => stored("SysPrep"), 60000, "the SysPrep");
+                Assert.False(File.Exists(ShutdownLog));
+
+                var mark = agent.ManagerOutput.Length;
+                Assert.Equal(CommandResult.Running, agent.Client().VdiPrep(agent.Sd("VdiPrep"), "", "", "desk02", false));
+                TestSupport.WaitUntil(() => File.Exists(ShutdownLog) && stored("VdiPrep"), 60000, "the restart");
+                Assert.Equal("-r -t 0 -d p:2:4 -f", File.ReadAllText(ShutdownLog).Trim());
+
+                agent.Restart();
+                agent.WaitForReport("VdiPrep,Success,AgentStart", mark);
+            }
+            finally
+            {
+                File.Copy(agent.FailingPrepare, prepare, true);
+            }
+        }
+
+        [Fact]
+        public void DestroyRunsTheDestroyScript()
+        {
+            var scripts = Path.Combine(agent.Env["ProgramFiles"], "Quasavia", "Telvino", "Scripts", "Standard");
+            var destroyed = Path.Combine(agent.Root, "destroyed.txt");
+            Directory.CreateDirectory(scripts);
+            File.WriteAllText(Path.Combine(scripts, "Destroy.cmd"), "#!/bin/sh\necho destroyed > " + destroyed + "\n");
+            TestSupport.Run("chmod", "+x " + Path.Combine(scripts, "Destroy.cmd"));
+
+            Assert.Equal(CommandResult.Running, agent.Client().Destroy(agent.Sd("Destroy")));
+
+            TestSupport.WaitUntil(() => File.Exists(destroyed), 30000, "Destroy.cmd");
+        }
+
+        [Fact]
+        public void DisconnectAllUsersDisconnectsTheSessionsWithAClientAddress()
+        {
+            File.WriteAllLines(agent.SessionsFile, new[] { "0,,,Active", "2,alice,10.1.1.5,Active" });
+
+            Assert.Equal(CommandResult.OK, agent.Client().DisconnectAllUsers(agent.Sd("DisconnectAllUsers")));
+
+            Assert.Equal(new[] { "0,,,Active", "2,alice,10.1.1.5,Disconnected" }, File.ReadAllLines(agent.SessionsFile));
         }
     }
 }

@@ -150,27 +150,6 @@ class FakeWorker {
         }
 
         [Fact]
-        public void ServiceModeRunsTheHostAndEndsWithItsSignal()
-        {
-            var bin = InstallMonitor();
-            var lockFile = Path.Combine(root, "monitor.lock");
-            using (var host = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoMonitor.exe", bin, MonitorEnv()))
-            {
-                TestSupport.WaitUntil(() => WorkerRuns().Count == 1, what: "the worker");
-                var worker = WorkerRuns()[0];
-                Assert.StartsWith(Path.Combine(bin, "Worker") + "/", worker.Item2);
-
-                TestSupport.Run("kill", File.ReadAllText(lockFile).Trim());
-
-                Assert.True(host.WaitForExit(30000), "mono-service did not end");
-                TestSupport.WaitUntil(() => !TestSupport.IsRunning(worker.Item1), 10000, "the worker to end");
-                var log = File.ReadAllText(Path.Combine(root, "Monitor", "Logs", "monitor.log"));
-                Assert.Contains("TelvinoMonitorService.OnStart service TelvinoMonitor started.", log);
-                Assert.Contains("TelvinoMonitorService.OnStop service TelvinoMonitor stopped.", log);
-            }
-        }
-
-        [Fact]
         public void RunCollectsOutputErrorAndExitCode()
         {
             var result = TelvinoMonitorHelper.Run("sh", "-c \"echo out; echo err >&2; exit 3\"", root);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,13 +19,23 @@ namespace Telvino.Tests
     {
         private readonly string root = TestSupport.NewTempDir();
         private readonly string instanceId = Guid.NewGuid().ToString();
+        private readonly List<int> workers = new List<int>();
 
         public void Dispose()
         {
-            // Ends what a failed test left: the monitor and its worker, by the worker's name.
-            TestSupport.Run(Path.Combine(TestSupport.StubWindows, "System32", "taskkill.exe"), "/F /IM TelvinoMonitorWorker.exe");
+            // Ends what a failed test left, by id: the workers it started, and the monitor through
+            // OnStop, which ends the monitor's worker.
+            foreach (var pid in workers)
+            {
+                if (TestSupport.IsRunning(pid)) TestSupport.Kill(pid);
+            }
             var lockFile = Path.Combine(root, "monitor.lock");
-            if (File.Exists(lockFile)) TestSupport.Run("kill", File.ReadAllText(lockFile).Trim());
+            if (File.Exists(lockFile))
+            {
+                var pid = int.Parse(File.ReadAllText(lockFile).Trim());
+                TestSupport.Run("kill", pid.ToString());
+                TestSupport.WaitUntil(() => !TestSupport.IsRunning(pid), 30000, "the monitor");
+            }
         }
 
         private IInstallService Client()
@@ -49,6 +60,7 @@ namespace Telvino.Tests
             var life = Path.Combine(root, "Worker", "life");
             TestSupport.CopyFolder(TestSupport.Out("TelvinoMonitorWorker"), life);
             var worker = TestSupport.StartReading("mono", "TelvinoMonitorWorker.exe", life, TestSupport.DesktopEnv(root, instanceId));
+            workers.Add(worker.Id);
             TestSupport.WaitUntil(Answers, what: "the worker's service");
             return worker;
         }
