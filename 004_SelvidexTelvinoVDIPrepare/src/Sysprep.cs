@@ -17,8 +17,7 @@ namespace Selvidex.Telvino.VDIPrepare
 	{
 		/// <summary>
 		/// Templates are located by plain concatenation with a folder path, so these names must
-		/// match the files on disk exactly. Note that sysprepWinXP appends its own literal name
-		/// instead of this constant.
+		/// match the files on disk exactly.
 		/// </summary>
 		public const String SYSPREP_XP_TEMPLATE = "SysPrepWinXP.template.inf";
 		public const String SYSPREP_7_TEMPLATE = "SysPrepWin7.template.xml";
@@ -537,9 +536,7 @@ namespace Selvidex.Telvino.VDIPrepare
                 String param = " -reseal -mini -quiet";
                 String wokdir = drive + "\\sysprep\\";
 
-                // The template name is hard-coded here rather than taken from SYSPREP_XP_TEMPLATE,
-                // which differs in case. This matters only on a case-sensitive lookup.
-                int err = generateWinXPAnswerFile(sysprepTemplate + "SysPrepWinXp.template.inf", copyProfile, productKey);
+                int err = generateWinXPAnswerFile(sysprepTemplate + SYSPREP_XP_TEMPLATE, copyProfile, productKey);
                 if (err != 0)
                 {
 					Console.WriteLine("Error on answer file generation. Look prepare logs for additional details");

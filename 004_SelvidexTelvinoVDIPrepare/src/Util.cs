@@ -797,7 +797,7 @@ namespace Selvidex.Telvino.VDIPrepare
             string optionValue = "";
             if (!String.IsNullOrEmpty(customFolderPath))
             {
-                string xpTemplatePath = customFolderPath + "SysPrepWinXp.template.inf";
+                string xpTemplatePath = customFolderPath + Sysprep.SYSPREP_XP_TEMPLATE;
                 if (System.IO.File.Exists(xpTemplatePath))
                 {
                     Util.logMessageToFile("Fount custom answer file template");
@@ -851,7 +851,7 @@ namespace Selvidex.Telvino.VDIPrepare
             string optionValue = defaultPrefix;
             if (!String.IsNullOrEmpty(customFolderPath))
             {
-                string win7TemplatePath = customFolderPath + "sysPrepWin7.template.xml";
+                string win7TemplatePath = customFolderPath + Sysprep.SYSPREP_7_TEMPLATE;
                 if (System.IO.File.Exists(win7TemplatePath))
                 {
                     logMessageToFile(win7TemplatePath + " exist");

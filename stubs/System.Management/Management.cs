@@ -1,9 +1,13 @@
 // Stand-in for Windows' WMI (System.Management): Mono throws NotImplementedException for all of it.
-// It holds no WMI objects: queries and GetInstances find none, and an invoked method answers 0,
-// WMI's success. Only the members that the Telvino parts call are here.
+// It holds one WMI object, the IP-enabled network adapter that GetInstances of
+// Win32_NetworkAdapterConfiguration answers; queries and other classes find none. An invoked
+// method answers 0, WMI's success, and is appended with its arguments to the file that WMI_LOG
+// names, when it names one. Only the members that the Telvino parts call are here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace System.Management
 {
@@ -75,6 +79,12 @@ namespace System.Management
             set { SetPropertyValue(propertyName, value); }
         }
 
+        /// <summary>The properties set, as name=value, arrays' items joined by commas.</summary>
+        internal IEnumerable<string> Arguments()
+        {
+            return values.Select(pair => pair.Key + "=" + ManagementObject.Text(pair.Value));
+        }
+
         public object GetPropertyValue(string propertyName)
         {
             return Properties[propertyName].Value;
@@ -104,32 +114,58 @@ namespace System.Management
         /// <summary>Every method succeeds: WMI methods answer 0 for success.</summary>
         public object InvokeMethod(string methodName, object[] args)
         {
+            Record(methodName, (args ?? new object[0]).Select(Text));
             return 0;
         }
 
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
+            Record(methodName, inParameters.Arguments());
             var outParameters = new ManagementBaseObject();
             outParameters["ReturnValue"] = 0;
             return outParameters;
+        }
+
+        private static void Record(string methodName, IEnumerable<string> arguments)
+        {
+            var log = Environment.GetEnvironmentVariable("WMI_LOG");
+            if (!string.IsNullOrEmpty(log))
+            {
+                File.AppendAllText(log, methodName + string.Concat(arguments.Select(a => " " + a)) + Environment.NewLine);
+            }
+        }
+
+        internal static string Text(object value)
+        {
+            var items = value as Array;
+            return items != null ? string.Join(",", items.Cast<object>()) : Convert.ToString(value);
         }
     }
 
     public class ManagementClass : ManagementObject
     {
-        public ManagementClass(string path) : base(path) { }
+        private readonly string path;
+
+        public ManagementClass(string path) : base(path) { this.path = path; }
 
         public ManagementObjectCollection GetInstances()
         {
-            return new ManagementObjectCollection();
+            var instances = new ManagementObjectCollection();
+            if (path == "Win32_NetworkAdapterConfiguration")
+            {
+                var adapter = new ManagementObject();
+                adapter["IPEnabled"] = true;
+                instances.Items.Add(adapter);
+            }
+            return instances;
         }
     }
 
     public class ManagementObjectCollection : IEnumerable, IDisposable
     {
-        private readonly List<ManagementBaseObject> items = new List<ManagementBaseObject>();
+        internal readonly List<ManagementBaseObject> Items = new List<ManagementBaseObject>();
 
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
+        public IEnumerator GetEnumerator() { return Items.GetEnumerator(); }
 
         public void Dispose() { }
     }

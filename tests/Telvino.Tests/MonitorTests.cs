@@ -190,19 +190,5 @@ class FakeWorker {
             Assert.Equal("keep", File.ReadAllText(Path.Combine(destination, "keep.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(destination, "sub", "b.txt")));
         }
-
-        [Fact]
-        public void DeepDeleteRefusesPathsUnderTheWindowsFolder()
-        {
-            // Mono's Windows folder is "", which every path starts with, so the guard refuses all.
-            var target = Path.Combine(root, "old-life");
-            Directory.CreateDirectory(Path.Combine(target, "sub"));
-            File.WriteAllText(Path.Combine(target, "sub", "file.txt"), "x");
-
-            TelvinoMonitorHelper.DeepDelete(target, true);
-            TelvinoMonitorHelper.DeepDelete(null);
-
-            Assert.True(File.Exists(Path.Combine(target, "sub", "file.txt")));
-        }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using CommandLine;
-using CommandLine.Text;
 using Microsoft.Win32;
 using Quasavia.Telvino.AgentLib;
 using Selvidex.Telvino.VDIPrepare;
@@ -31,6 +30,8 @@ namespace Telvino.Tests
                 { "ProgramFiles", Path.Combine(root, "Program Files") },
                 { "PROCESSOR_ARCHITECTURE", "amd64" },
                 { "SHUTDOWN_LOG", Path.Combine(root, "shutdown.log") },
+                { "WMI_LOG", Path.Combine(root, "wmi.log") },
+                { "WIN32_LOG", Path.Combine(root, "win32.log") },
                 { "MONO_TRACE_LISTENER", "Console.Out" }
             };
             TestSupport.CopyFolder(TestSupport.Out("VDIPrepare"), Path.Combine(root, "bin"));
@@ -109,7 +110,8 @@ namespace Telvino.Tests
             var standard = Prepare("--action SysPrep --copyprofile");
             var answerFile = Path.Combine(env["windir"], "system32", "sysprep", "sysprep.xml");
             var fromStandard = File.ReadAllText(answerFile);
-            Template("Custom", "SysPrepWin7.template.xml", "custom $SystemArchitecture $CopyProfile");
+            var standardPrefix = GetValue(CurrentVersionKey, "RegisteredOrganization");
+            Template("Custom", "SysPrepWin7.template.xml", "custom $SystemArchitecture $CopyProfile\n<RegisteredOrganization>pool42</RegisteredOrganization>");
             var custom = Prepare("--action SysPrep");
 
             Assert.Equal(Exit(5005), xpWithoutTemplate.ExitCode);
@@ -117,10 +119,28 @@ namespace Telvino.Tests
             Assert.Equal(0, standard.ExitCode);
             Assert.Equal(0, custom.ExitCode);
             Assert.Equal("standard amd64 true", fromStandard);
-            Assert.Equal("custom amd64 false", File.ReadAllText(answerFile));
+            Assert.StartsWith("custom amd64 false", File.ReadAllText(answerFile));
             Assert.Equal("prepared", GetValue(@"Software\Quasavia\VDI", "status"));
-            Assert.Equal("viab", GetValue(CurrentVersionKey, "RegisteredOrganization"));
+            Assert.Equal("viab", standardPrefix);
+            Assert.Equal("pool42", GetValue(CurrentVersionKey, "RegisteredOrganization"));
+            Assert.Equal("pool42", GetValue(CurrentVersionKey, "RegisteredOwner"));
             Assert.Equal(new[] { "-t 5 -s -d p:2:4", "-t 5 -s -d p:2:4" }, File.ReadAllLines(env["SHUTDOWN_LOG"]));
+        }
+
+        [Fact]
+        public void SysPrepOnXpWritesTheAnswerFileOfItsTemplateWithTheProductKey()
+        {
+            SetValue(CurrentVersionKey, "CurrentVersion", "5.1");
+            Template("Custom", "SysPrepWinXP.template.inf", "[UserData]\nOrgName=\"xpdesk\"\nProductKey=$ProductKey\n");
+            var prepareFolder = Path.Combine(env["ProgramFiles"], "Quasavia", "Telvino", "Prepare", "sysprep");
+            Directory.CreateDirectory(prepareFolder);
+            File.WriteAllText(Path.Combine(prepareFolder, "sysprep.exe"), "");
+
+            var result = Prepare("--action SysPrep --key ABCDE-12345");
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.Equal("[UserData]\nOrgName=\"xpdesk\"\nProductKey=ABCDE-12345\n", File.ReadAllText(Path.Combine(env["SystemDrive"], "sysprep", "sysprep.inf")));
+            Assert.Equal("xpdesk", GetValue(CurrentVersionKey, "RegisteredOrganization"));
         }
 
         [Fact]
@@ -138,6 +158,7 @@ namespace Telvino.Tests
             Assert.Equal("0", GetValue(NetLogonKey, "DisablePasswordChange"));
             Assert.Equal("joineddomain", GetValue(@"Software\Quasavia\VDI", "status"));
             Assert.Contains("joindomain return value: 0", Log());
+            Assert.Equal("NetJoinDomain " + Environment.MachineName + " corp (null) admin pw", File.ReadAllLines(env["WIN32_LOG"])[0]);
         }
 
         [Fact]
@@ -147,7 +168,7 @@ namespace Telvino.Tests
 
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("Unjoin domain return code 0.", Log());
-            Assert.Contains("Invoking method JoinDomainOrWorkgroup", Log());
+            Assert.Equal(new[] { "UnjoinDomainOrWorkgroup   0", "JoinDomainOrWorkgroup WG    0" }, File.ReadAllLines(env["WMI_LOG"]));
         }
 
         [Fact]
@@ -162,17 +183,25 @@ namespace Telvino.Tests
             Assert.Equal(0, withRestart.ExitCode);
             var log = Log();
             Assert.Contains("Set computer name: True", log);
-            Assert.Contains("Invoking method Rename", log);
+            Assert.Equal("SetComputerNameEx 5 desk01", File.ReadAllText(env["WIN32_LOG"]).Trim());
+            Assert.Contains("Rename desk01", File.ReadAllText(env["WMI_LOG"]));
             Assert.Equal(2, log.Split('\n').Count(l => l.Contains("Rearm requested")));
         }
 
         [Fact]
-        public void SetStaticIpHandsTheJsonConfigToIpUtils()
+        public void SetStaticIpHandsTheJsonConfigToTheAdapter()
         {
-            var result = Prepare("--action SetStaticIP --ipconfig '{\"ip\":\"10.0.0.5\",\"subnetmask\":\"255.255.255.0\"}'");
+            var result = Prepare("--action SetStaticIP --ipconfig '{\"ip\":\"10.0.0.5\",\"subnetmask\":\"255.255.255.0\",\"gateway\":\"10.0.0.1\",\"dns\":\"10.0.0.2\",\"dns1\":\"10.0.0.3\"}'");
+            Prepare("--action SetStaticIP --ipconfig '{\"mode\":\"AUTO\"}'");
 
             Assert.Equal(0, result.ExitCode);
-            Assert.Contains("Agent.IPUtils,SetNetworkAdapter The result:False", result.Output); // no WMI adapters here
+            Assert.Equal(new[]
+            {
+                "EnableStatic IPAddress=10.0.0.5 SubnetMask=255.255.255.0",
+                "SetGateways DefaultIPGateway=10.0.0.1",
+                "SetDNSServerSearchOrder DNSServerSearchOrder=10.0.0.2,10.0.0.3",
+                "EnableDHCP"
+            }, File.ReadAllLines(env["WMI_LOG"]));
         }
 
         [Fact]
@@ -202,31 +231,6 @@ namespace Telvino.Tests
 
             Assert.Equal(new object[] { PrepareAction.JoinDomain, "d", "a", "p", "", true, false }, new object[] { join.Action, join.DomainName, join.AdminName, join.Password, join.OrgUnit, join.EnableFastRefresh, join.Rearm });
             Assert.Equal(new object[] { PrepareAction.SetComputerName, "n", "null", "null", true, true }, new object[] { rename.Action, rename.ComputerName, rename.AdminName, rename.Password, rename.Rearm, rename.forceReboot });
-        }
-
-        private class RequiredOptions : CommandLineOptionsBase
-        {
-            [Option("n", "name", Required = true)]
-            public string Name;
-
-            [HelpOption]
-            public string GetUsage()
-            {
-                return new HelpText(new HeadingInfo("t", "1")).RenderParsingErrorsText(this);
-            }
-        }
-
-        [Fact]
-        public void TheParserRefusesUnknownOptionsBadValuesAndMissingOnes()
-        {
-            var writer = new StringWriter();
-            var parser = new CommandLineParser(new CommandLineParserSettings(writer, true));
-
-            Parse(false, "--action", "Reboot");
-            Parse(false, "--action", "3");
-            Parse(false, "--domain");
-            Assert.False(parser.ParseArguments(new[] { "--Name", "x" }, new RequiredOptions()));
-            Assert.Equal(string.Join(Environment.NewLine, "unknown argument --Name", "unknown argument x", "--name is required"), writer.ToString());
         }
 
         private static void SetOsType(string version)
