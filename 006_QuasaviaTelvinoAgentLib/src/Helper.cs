@@ -366,11 +366,12 @@ namespace Quasavia.Telvino.AgentLib
         }
 
         /// <summary>
-        /// A short pause: 2 to 6 ms times the multiplier.
+        /// A short pause: 100 to 199 ms times the multiplier, long enough for a SOAP answer that
+        /// is still being sent to leave before a task that follows it ends the process.
         /// </summary>
         public static void TakeABreath(int multiplier)
         {
-            TakeABreak(2 * multiplier, 5 * multiplier);
+            TakeABreak(100 * multiplier, 100 * multiplier);
         }
     }
 }
