@@ -32,7 +32,7 @@ namespace Quasavia.Telvino.MonitorWorker
 
             //http level1
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
 
             // Exit codes:
