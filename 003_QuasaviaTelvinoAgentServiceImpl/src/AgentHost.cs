@@ -48,6 +48,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
         catch (Exception ex)
         {
           Helper.LogError("Executer.Host.Close Failed", ex);
+          AgentHost.agentServiceHost.Abort();
           AgentHost.logger.Info("Telvino Agent Service Close");
         }
         AgentHost.agentServiceHost = (ServiceHost) null;
@@ -102,6 +103,8 @@ namespace Quasavia.Telvino.AgentServiceImpl
 
                         do
                         {
+                            if (!AgentHost.IsStarted)
+                                return;
                             ++num1;
 
                             try

@@ -83,17 +83,19 @@ namespace Quasavia.Telvino.AgentServiceImpl
                     else if (!Directory.Exists(directoryName))
                         Directory.CreateDirectory(directoryName);
 
-                    FileStream fileStream = new FileStream(filePath, !append ? FileMode.Create : FileMode.Append);
-                    AgentService.logger.Info("PutTextFile  {0} : {1} ", new object[]
+                    using (FileStream fileStream = new FileStream(filePath, !append ? FileMode.Create : FileMode.Append))
+                    using (StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default))
                     {
-                        filePath,
-                        contents
-                    });
+                        AgentService.logger.Info("PutTextFile  {0} : {1} ", new object[]
+                        {
+                            filePath,
+                            contents
+                        });
 
-                    StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default);
-                    streamWriter.Write(contents);
-                    streamWriter.Close();
-                    fileStream.Close();
+                        streamWriter.Write(contents);
+                        streamWriter.Close();
+                        fileStream.Close();
+                    }
                     return CommandResult.OK;
                 }
 
@@ -416,6 +418,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
 
           public CommandResult SetData(string sd,string instanceid,string serverIp,string type) 
      {
+        CommandResult result;
+        if (!Auth.IsValidFromVdiManager(sd, "SetData", out result))
+          return result;
         string log = "SetData(" + instanceid + serverIp + type;
     	AgentService.logger.Info(log);
         if (WebHelper.Manager.IP != serverIp)

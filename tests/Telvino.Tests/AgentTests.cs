@@ -147,9 +147,10 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void SetDataMakesTheManagerReceiveVdiPrep()
+        public void SetDataMakesTheManagerReceiveVdiPrepForAValidSdOnly()
         {
-            Assert.Equal(CommandResult.OK, agent.Client().SetData(null, agent.InstanceId, "127.0.0.1", "vdi"));
+            Assert.Equal(CommandResult.Failed, agent.Client().SetData(null, "another-desk", "127.0.0.2", "vdi"));
+            Assert.Equal(CommandResult.OK, agent.Client().SetData(agent.Sd("SetData"), agent.InstanceId, "127.0.0.1", "vdi"));
 
             agent.WaitForReport("VdiPrep,Success,AgentStart");
         }
