@@ -173,7 +173,7 @@ class FakeWorker {
         }
 
         [Fact]
-        public void CopyDirectoryMergesIntoTheDestination()
+        public void CopyDirectoryMergesIntoTheDestinationAndLogsAFailureWithItsException()
         {
             var source = Path.Combine(root, "source");
             var destination = Path.Combine(root, "destination");
@@ -189,6 +189,13 @@ class FakeWorker {
             Assert.Equal("new", File.ReadAllText(Path.Combine(destination, "a.txt")));
             Assert.Equal("keep", File.ReadAllText(Path.Combine(destination, "keep.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(destination, "sub", "b.txt")));
+
+            var trace = new StringWriter();
+            var listener = new System.Diagnostics.TextWriterTraceListener(trace);
+            System.Diagnostics.Trace.Listeners.Add(listener);
+            TelvinoMonitorHelper.CopyDirectory(Path.Combine(root, "missing"), destination);
+            System.Diagnostics.Trace.Listeners.Remove(listener);
+            Assert.Contains("failed: System.IO.DirectoryNotFoundException", trace.ToString());
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
 
             System.Net.ServicePointManager.Expect100Continue = true;
             // Sets the TLS protocol for the whole process before any network use.
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
             // Run from a console, or given switches, this handles the command-line switches;
             // started by the service host, it runs as a service.
@@ -55,7 +55,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
                 var arg = args[i];
                 // Switches may start with '-' or '/' and are matched case-insensitively. Arguments
                 // without a prefix are ignored.
-                if (arg[0] == '-' || arg[0] == '/')
+                if (arg.Length > 0 && (arg[0] == '-' || arg[0] == '/'))
                 {
                     Trace.TraceInformation("TelvinoMonitorProgram.ConfigureService Processing argument '{0}'...", arg);
                     switch (arg.Substring(1).ToLowerInvariant())
@@ -91,7 +91,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
                             break;
                         default:
                             //HALT: Unknown
-                            throw new ArgumentException("Unrecognized argument: {0}", arg);
+                            throw new ArgumentException("Unrecognized argument: " + arg);
                     }
                 }
             }

@@ -36,18 +36,17 @@ namespace Quasavia.Telvino.TelvinoMonitor
         }
 
         /// <summary>
-        /// Returns true when the file is already absent and false only when File.Delete throws.
-        /// SetAttributes sits outside the try, so an error clearing attributes reaches the caller.
+        /// Returns true when the file is already absent and false when clearing its attributes or
+        /// File.Delete throws.
         /// </summary>
         public static bool DeleteFile(string fileName)
         {
             if (File.Exists(fileName))
             {
-                // Remove read only attribute, add error handling
-                File.SetAttributes(fileName, FileAttributes.Normal);
-
                 try
                 {
+                    // Remove read only attribute, add error handling
+                    File.SetAttributes(fileName, FileAttributes.Normal);
                     File.Delete(fileName);
                 }
                 catch (Exception ex)
@@ -112,7 +111,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
 
         public static void LogError(string context, Exception ex)
         {
-            Trace.TraceError(context, ex);
+            Trace.TraceError("{0}: {1}", context, ex);
         }
 
         /// <summary>
@@ -171,7 +170,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
                     var output = new System.Text.StringBuilder();
                     p.OutputDataReceived += delegate (object sender, DataReceivedEventArgs e)
                     {
-                        output.AppendLine(e.Data);
+                        if (e.Data != null) output.AppendLine(e.Data);
                     };
 
                     // Stdout is read asynchronously while stderr is read to the end on this

@@ -71,7 +71,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
             var ex = e.ExceptionObject as Exception;
             if (ex != null)
             {
-                TelvinoMonitorHelper.LogError("TelvinoMonitorService.UnhandledExceptionHandler Exception\n{0}", ex);
+                TelvinoMonitorHelper.LogError("TelvinoMonitorService.UnhandledExceptionHandler Exception", ex);
             }
 
             if (e.IsTerminating)

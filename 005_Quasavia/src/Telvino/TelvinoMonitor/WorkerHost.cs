@@ -59,10 +59,10 @@ namespace Quasavia.Telvino.TelvinoMonitor
                 _crashCount = 0;
             }
 
-            Stop();
-
             try
             {
+                Stop();
+
                 Trace.TraceInformation("ShadowBasePath :" + ShadowBasePath + "  ExeHostName :" + ExeHostName);
                 // Wait for the worker executable to show up in the ShadowBasePath before copying it
                 // into a fresh life folder.
