@@ -70,7 +70,7 @@ namespace Quasavia.Telvino.AgentLib
 
             if (targetClear.NotEmpty())
             {
-                logger.Info("CheckSD({0})  targetClear:{1} ", target, targetClear);
+                logger.Info("CheckSD({0}) decrypted", action.AsString());
                 lock (SyncRoot)
                 {
                     if (knownSDs.Contains(target))
@@ -110,7 +110,7 @@ namespace Quasavia.Telvino.AgentLib
                     HypervisorTools.ClearKnownValues(); // We might not know our InstanceID or clientip yet Might as well play safe.
                     // It is probable the client machine got the instance ID when the VM Powered on but that this agent didn't get the instance ID because
                     // it starts up fast.
-                    success = CheckSD(target, username, action, clientIP); 
+                    success = CheckSD(target, username, action, clientIP, instanceId); 
                 }
                 else
                 {

@@ -65,7 +65,7 @@ namespace Quasavia.Telvino.AgentLib
 
             int last = Strings.InStr(target, tokenDelimiter, CompareMethod.Text) - 1;
             
-            return last <= 0 ? null : target.Substring(last + n);
+            return last < 0 ? null : target.Substring(last + n);
         }
 
         public static string TokenBefore(this string target, long tokenNumber = 1, string tokenDelimiter = " ")
@@ -132,7 +132,7 @@ namespace Quasavia.Telvino.AgentLib
             
             offset = Strings.InStr(target, tokenDelimiter, CompareMethod.Text) - 1; // Ignore case while searching
                 
-            return offset <= 0 ? target : target.Substring(0, offset);
+            return offset < 0 ? target : target.Substring(0, offset);
         }
 
         public static string TokenLast(this string target, string tokenDelimiter = " ")

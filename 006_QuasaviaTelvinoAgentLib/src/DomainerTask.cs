@@ -97,7 +97,7 @@ namespace Quasavia.Telvino.AgentLib
                         }
                         else
                         {
-                            GoResult = WorkTaskStatus.Success;
+                            GoResult = WorkTaskStatus.Failure;
                             Manager.updateState(Agent.GetEmptyVdiAgentState(CommandExecuted.JoinDomain, CommandResult.Failed, joinDomainRunRes.Output()));
                         }
                         break;

@@ -283,9 +283,7 @@ namespace Quasavia.Telvino.AgentLib
                              
 
                               AgentRunResult vmwareRes = Helper.Run(Command, vmwCmdLine);
-                              // Unlike the Xen branch there is no null check here; a null result
-                              // goes to the general catch.
-                              if (vmwareRes.exitCode == 0)
+                              if (vmwareRes != null && vmwareRes.exitCode == 0)
                               {
                                   ret = Blender.TokenLast(vmwareRes.stdOut, Environment.NewLine);
                               }

@@ -34,7 +34,7 @@ namespace Quasavia.Telvino.AgentLib
 
       pipeline.Commands.AddScript(scriptText);
 
-      pipeline.Commands.Add("Get-Process");
+      pipeline.Commands.Add("Out-String");
 
       // execute the script
 
@@ -64,17 +64,19 @@ namespace Quasavia.Telvino.AgentLib
       /*加载模块*/
       InitialSessionState iss = InitialSessionState.CreateDefault();
       iss.ImportPSModule(new String[] {@"FailoverClusters"});
-      Runspace runspace = RunspaceFactory.CreateRunspace(iss);
-      runspace.Open();
-      RunspaceInvoke scriptInvoker = new RunspaceInvoke(runspace);
-
-      Collection<PSObject> nullResult = scriptInvoker.Invoke("...");
-
-      foreach (PSObject obj in nullResult)
+      using (Runspace runspace = RunspaceFactory.CreateRunspace(iss))
       {
-        if (obj.Properties.Match("code") != null)
+        runspace.Open();
+        RunspaceInvoke scriptInvoker = new RunspaceInvoke(runspace);
+
+        Collection<PSObject> nullResult = scriptInvoker.Invoke("...");
+
+        foreach (PSObject obj in nullResult)
         {
-          return obj;
+          if (obj.Properties.Match("code").Count > 0)
+          {
+            return obj;
+          }
         }
       }
       return null;
@@ -85,16 +87,18 @@ namespace Quasavia.Telvino.AgentLib
       /*加载模块*/
       InitialSessionState iss = InitialSessionState.CreateDefault();
       iss.ImportPSModule(new String[] {strPSModule});
-      Runspace runspace = RunspaceFactory.CreateRunspace(iss);
-      runspace.Open();
-      RunspaceInvoke scriptInvoker = new RunspaceInvoke(runspace);
-
-      Collection<PSObject> result = scriptInvoker.Invoke(cmd);
-      foreach (PSObject obj in result)
+      using (Runspace runspace = RunspaceFactory.CreateRunspace(iss))
       {
-        if (obj.Properties.Match("code") != null)
+        runspace.Open();
+        RunspaceInvoke scriptInvoker = new RunspaceInvoke(runspace);
+
+        Collection<PSObject> result = scriptInvoker.Invoke(cmd);
+        foreach (PSObject obj in result)
         {
-          return obj;
+          if (obj.Properties.Match("code").Count > 0)
+          {
+            return obj;
+          }
         }
       }
       return null;
@@ -104,17 +108,19 @@ namespace Quasavia.Telvino.AgentLib
     {
       try
       {
-        PowerShell ps = PowerShell.Create();
-        ps.AddCommand(funName);
-        foreach (string key in paralist.Keys)
+        using (PowerShell ps = PowerShell.Create())
         {
-          ps.AddParameter(key, paralist[key]);
-        }
-        foreach (PSObject invokeResult in ps.Invoke())
-        {
-          if (invokeResult.Properties.Match("code") != null)
+          ps.AddCommand(funName);
+          foreach (string key in paralist.Keys)
           {
-            return invokeResult;
+            ps.AddParameter(key, paralist[key]);
+          }
+          foreach (PSObject invokeResult in ps.Invoke())
+          {
+            if (invokeResult.Properties.Match("code").Count > 0)
+            {
+              return invokeResult;
+            }
           }
         }
       }
@@ -134,8 +140,7 @@ namespace Quasavia.Telvino.AgentLib
       RunspaceConfiguration RunspaceConfiguration = RunspaceConfiguration.Create();
       PSSnapInException snapInException = new PSSnapInException();
 
-      Runspace runSpace = RunspaceFactory.CreateRunspace(); //可以创建一个本地运行空间(Local Machine Runspace)
-      runSpace = RunspaceFactory.CreateRunspace(RunspaceConfiguration);
+      Runspace runSpace = RunspaceFactory.CreateRunspace(RunspaceConfiguration); //可以创建一个本地运行空间(Local Machine Runspace)
       runSpace.Open();
 
       Pipeline pipeLine = runSpace.CreatePipeline();
@@ -161,7 +166,7 @@ namespace Quasavia.Telvino.AgentLib
         // 处理脚本输出的结果
         foreach (PSObject obj in results)
         {
-          if (obj.Properties.Match("code") != null)
+          if (obj.Properties.Match("code").Count > 0)
           {
             return obj;
           }
@@ -170,6 +175,10 @@ namespace Quasavia.Telvino.AgentLib
       catch (Exception e)
       {
         throw e;
+      }
+      finally
+      {
+        runSpace.Dispose();
       }
       return null;
     }
@@ -225,7 +234,7 @@ namespace Quasavia.Telvino.AgentLib
   
     public object BeforeCall( string operationName, object[] inputs )
     {
-      object firstInput = inputs[0];
+      object firstInput = inputs.Length > 0 ? inputs[0] : null;
       // 一定要返回非空对象; 如果想中断方法或继续操作，可以使用correlationState 参数的返回值
       Guid id = Guid.NewGuid();                // value returned is the Guid
       return id;

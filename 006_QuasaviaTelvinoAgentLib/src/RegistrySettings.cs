@@ -100,9 +100,8 @@ namespace Quasavia.Telvino.AgentLib
             {
                 try
                 {
-                    // Writes the number as a string, so the registry value is created as a string
-                    // rather than a DWORD.
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\NetLogon\Parameters", "DisablePasswordChange", value.AsString()); //fail quietly if writing to this fails, or unavailable
+                    // Netlogon reads this value as a DWORD.
+                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\NetLogon\Parameters", "DisablePasswordChange", value, RegistryValueKind.DWord); //fail quietly if writing to this fails, or unavailable
                 }
                 catch (Exception e)
                 {
@@ -359,8 +358,7 @@ namespace Quasavia.Telvino.AgentLib
             try
             {
                 string ret = TelvinoAgent_Get("UpdateInterval");
-                // TryParse overwrites res with 0 on a failed parse, and this block is then
-                // skipped, so a non-numeric value yields 0 instead of defaultValue.
+                // TryParse overwrites res with 0 on a failed parse, so defaultValue is put back then.
                 if (ret.NotEmpty() && long.TryParse(ret, out res))
                 {
                     // Example: a stored 500 becomes 10000 (10 seconds).
@@ -372,6 +370,10 @@ namespace Quasavia.Telvino.AgentLib
                     {
                         res = 9900000;
                     }
+                }
+                else
+                {
+                    res = defaultValue;
                 }
             }
             catch (Exception e)
@@ -578,11 +580,14 @@ namespace Quasavia.Telvino.AgentLib
                 string ret = null;
                 try
                 {
-                    RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData");
-                    String[] wowKeys = wowKey.GetSubKeyNames();
-                    foreach (String key in wowKeys)
+                    using (RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
                     {
-                        ret =  wowKey.OpenSubKey(key).GetValue("ViewClient_IP_Address", string.Empty).AsString();
+                        String[] wowKeys = wowKey.GetSubKeyNames();
+                        foreach (String key in wowKeys)
+                        {
+                            using (RegistryKey sessionKey = wowKey.OpenSubKey(key))
+                                ret =  sessionKey.GetValue("ViewClient_IP_Address", string.Empty).AsString();
+                        }
                     }
                 }
                 catch (Exception e)
@@ -638,11 +643,13 @@ namespace Quasavia.Telvino.AgentLib
                 string ret = null;
                 try
                 {
-                    RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData");
-                    String[] wowKeys = wowKey.GetSubKeyNames();
-                    foreach (String key in wowKeys)
+                    using (RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
                     {
-                        Trace.TraceError("EnumRegistryNames reg subkey : " + (key));
+                        String[] wowKeys = wowKey.GetSubKeyNames();
+                        foreach (String key in wowKeys)
+                        {
+                            Trace.TraceError("EnumRegistryNames reg subkey : " + (key));
+                        }
                     }
                 }
                 catch (Exception e)

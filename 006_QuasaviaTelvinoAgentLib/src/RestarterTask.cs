@@ -17,12 +17,13 @@ namespace Quasavia.Telvino.AgentLib
                   Helper.TakeABreath(1);
 
                   // Success is set before the termination so that it stands if the process ends
-                  // here; reaching the next line means it did not.
+                  // here; a process of that name still running after it means it did not end.
                   GoResult = WorkTaskStatus.Success;
 
                   Helper.TerminateProcess(ProcessName);
 
-                  GoResult = WorkTaskStatus.Failure;
+                  if (System.Diagnostics.Process.GetProcessesByName(ProcessName).Length > 0)
+                        GoResult = WorkTaskStatus.Failure;
             }
 
             public override bool WillRun()

@@ -1,7 +1,7 @@
 // Replacement for Windows PowerShell's hosting API (System.Management.Automation), which no package
 // serves for net48. Only the members that the Telvino parts call are here. A pipeline is handed to
-// the pwsh tool on PATH (NuGet's PowerShell tool), after Import-Module for the session's modules,
-// and each line pwsh prints comes back as a PSObject.
+// the pwsh tool on PATH (NuGet's PowerShell tool), after Import-Module for the session's modules;
+// each object it outputs comes back, through one line of JSON, as a PSObject with its properties.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -9,8 +9,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Management.Automation.Runspaces;
+using System.Web.Script.Serialization;
 
 namespace System.Management.Automation
 {
@@ -28,8 +28,14 @@ namespace System.Management.Automation
             get { return new PSMemberInfoCollection(BaseObject); }
         }
 
+        /// <summary>An object with properties reads as PowerShell writes it: @{name=value; ...}.</summary>
         public override string ToString()
         {
+            var properties = BaseObject as IDictionary<string, object>;
+            if (properties != null)
+            {
+                return "@{" + string.Join("; ", properties.Select(p => p.Key + "=" + Convert.ToString(p.Value, CultureInfo.InvariantCulture))) + "}";
+            }
             return Convert.ToString(BaseObject, CultureInfo.InvariantCulture);
         }
     }
@@ -43,15 +49,17 @@ namespace System.Management.Automation
             this.baseObject = baseObject;
         }
 
-        /// <summary>The base object's properties of that name; empty, never null, when none.</summary>
-        public Collection<PropertyInfo> Match(string name)
+        /// <summary>The names of the base object's properties of that name; empty, never null, when none.</summary>
+        public Collection<string> Match(string name)
         {
-            return new Collection<PropertyInfo>(baseObject.GetType().GetProperties()
-                .Where(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).ToList());
+            var properties = baseObject as IDictionary<string, object>;
+            var names = properties != null ? properties.Keys
+                : baseObject == null ? Enumerable.Empty<string>() : baseObject.GetType().GetProperties().Select(p => p.Name);
+            return new Collection<string>(names.Where(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)).ToList());
         }
     }
 
-    public class PowerShell
+    public class PowerShell : IDisposable
     {
         private readonly List<Command> commands = new List<Command>();
 
@@ -76,6 +84,10 @@ namespace System.Management.Automation
         {
             return Pwsh.Invoke(new string[0], commands);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class RunspaceInvoke
@@ -93,14 +105,17 @@ namespace System.Management.Automation
         }
     }
 
-    /// <summary>Runs a pipeline in the pwsh tool and answers the lines it printed.</summary>
+    /// <summary>Runs a pipeline in the pwsh tool and answers the objects it output.</summary>
     internal static class Pwsh
     {
         public static Collection<PSObject> Invoke(IEnumerable<string> modules, IEnumerable<Command> pipeline)
         {
             var script = Path.Combine(Path.GetTempPath(), "pwsh-" + Guid.NewGuid().ToString("N") + ".ps1");
             var lines = modules.Select(m => "Import-Module " + Quote(m)).ToList();
-            lines.Add(string.Join(" | ", pipeline.Select(c => c.ToScript())));
+            // Only the output stream comes back, as from a hosted pipeline: warnings, verbose,
+            // debug and host messages are dropped.
+            lines.Add("& { " + string.Join(" | ", pipeline.Select(c => c.ToScript())) + " } 3>$null 4>$null 5>$null 6>$null" +
+                " | ForEach-Object { ConvertTo-Json -InputObject $_ -Compress -Depth 1 -WarningAction SilentlyContinue }");
             File.WriteAllLines(script, lines);
             try
             {
@@ -118,12 +133,9 @@ namespace System.Management.Automation
                     var output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     Trace.WriteLineIf(error.Result.Length > 0, error.Result);
-                    var result = output.Split('\n').Select(l => new PSObject(l.TrimEnd('\r'))).ToList();
-                    if (result.Count > 0 && result.Last().ToString().Length == 0)
-                    {
-                        result.RemoveAt(result.Count - 1);
-                    }
-                    return new Collection<PSObject>(result);
+                    var json = new JavaScriptSerializer();
+                    return new Collection<PSObject>(output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(l => new PSObject(json.DeserializeObject(l))).ToList());
                 }
             }
             finally
@@ -189,7 +201,7 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Runspace
+    public class Runspace : IDisposable
     {
         internal Runspace(IEnumerable<string> modules)
         {
@@ -203,6 +215,10 @@ namespace System.Management.Automation.Runspaces
         }
 
         public void Close()
+        {
+        }
+
+        public void Dispose()
         {
         }
 

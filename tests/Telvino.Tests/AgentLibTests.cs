@@ -132,20 +132,23 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void RunScriptReturnsWhatPwshPrinted()
+        public void ThePowerShellHelpersAnswerTheScriptsOutputAndOnlyAnObjectWithACode()
         {
-            // RunScript pipes the script's output into Get-Process.
-            var pid = System.Diagnostics.Process.GetCurrentProcess().Id;
-            var output = new ServiceParameterInspector().RunScript("[pscustomobject]@{ Id = " + pid + " }");
+            var inspector = new ServiceParameterInspector();
+            var withCode = new CmdParas { { "InputObject", "{\"code\":7,\"message\":\"hi\"}" } };
 
-            Assert.Matches(@"^\s*NPM\(K\).*ProcessName\r?$", output.Split('\n')[1]);
-            Assert.Matches(@"\s" + pid + @"\s", output);
+            Assert.Equal("hello", inspector.RunScript("'hello'").Trim());
+            Assert.Equal("@{code=7; message=hi}", inspector.executeCommand("ConvertFrom-Json", withCode).ToString());
+            Assert.Null(inspector.executeCommand("Write-Output", new CmdParas { { "InputObject", "no code" } }));
+            Assert.IsType<Guid>(inspector.BeforeCall("Ping", new object[0]));
         }
 
         [Fact]
         public void BlenderCutsTokens()
         {
             Assert.Equal("b", "a/b/c".Token(2, "/"));
+            Assert.Equal(string.Empty, "a//c".Token(2, "/"));
+            Assert.Equal("c", "a//c".TokenAfter(2, "/"));
             Assert.Equal("a", "a/b/c".Token(1, "/"));
             Assert.Equal(string.Empty, "a/b/c".Token(4, "/"));
             Assert.Equal(3, "a/b/c".TokenCount("/"));
@@ -170,6 +173,53 @@ namespace Telvino.Tests
             Assert.Equal(120000, RegistrySettings.GetUpdateInterval(60000));
             TestSupport.SetAgentValue("UpdateInterval", "");
             Assert.Equal(60000, RegistrySettings.GetUpdateInterval(60000));
+            TestSupport.SetAgentValue("UpdateInterval", "soon");
+            Assert.Equal(60000, RegistrySettings.GetUpdateInterval(60000));
+        }
+
+        [Fact]
+        public void DisablePasswordChangeIsStoredAsADword()
+        {
+            RegistrySettings.DisablePasswordChange = 1;
+
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\NetLogon\Parameters"))
+            {
+                Assert.Equal(Microsoft.Win32.RegistryValueKind.DWord, key.GetValueKind("DisablePasswordChange"));
+            }
+            Assert.Equal(1, RegistrySettings.DisablePasswordChange);
+        }
+
+        [Fact]
+        public void WithoutAManagerAddressReportsAndPingsGiveUp()
+        {
+            TestSupport.SetAgentValue("serverip", "");
+            TestSupport.SetAgentValue("jieyunvmevent", "");
+            Manager.IP = null;
+            var report = new AgentInfo { Message = new Message { action = "GetState", status = "Success" } };
+
+            var updated = System.Threading.Tasks.Task.Run(() => Manager.updateState(report, 1));
+            var pinged = System.Threading.Tasks.Task.Run(() => Manager.ping(1));
+
+            Assert.True(updated.Wait(30000) && pinged.Wait(30000), "a report or a ping did not give up");
+            Assert.False(updated.Result);
+            Assert.False(pinged.Result);
+        }
+
+        [Fact]
+        public void RestarterTaskSucceedsWhenTheNamedProcessEnds()
+        {
+            var name = "tsleep" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var sleeper = Path.Combine(TestSupport.NewTempDir(), name);
+            File.Copy("/bin/sleep", sleeper);
+            TestSupport.Run("chmod", "+x " + sleeper);
+            using (var process = TestSupport.Start(sleeper, "60"))
+            {
+                var task = new RestarterTask { ProcessName = name };
+                task.Go(null);
+
+                Assert.True(process.WaitForExit(10000));
+                Assert.Equal(WorkTaskStatus.Success, task.GoResult);
+            }
         }
 
         [Fact]

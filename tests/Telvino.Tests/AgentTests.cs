@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using Quasavia.Telvino.AgentLib;
@@ -74,6 +75,15 @@ namespace Telvino.Tests
             return TestSupport.NewSd(action, InstanceId);
         }
 
+        /// <summary>The agent's log, which it keeps open.</summary>
+        public string Log()
+        {
+            using (var log = new FileStream(Path.Combine(AgentDir, "TelvinoAgent.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return new StreamReader(log).ReadToEnd();
+            }
+        }
+
         private void StartAgent()
         {
             agent = TestSupport.StartReading("mono-service", "--no-daemon -l:" + lockFile + " TelvinoAgent.exe", AgentDir, Env);
@@ -117,11 +127,13 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void GetStateAnswersTheStateForAValidSdOnly()
+        public void GetStateAnswersTheStateForAValidSdOnlyAndLogsNoSd()
         {
-            var state = agent.Client().GetState(agent.Sd("GetState"), false);
+            var sd = agent.Sd("GetState");
+            var state = agent.Client().GetState(sd, false);
 
             Assert.StartsWith("<AgentInfo>", state);
+            Assert.DoesNotContain(sd, agent.Log());
             Assert.Equal("2.4.0", Helper.FromXml<AgentInfo>(state).State.version);
             Assert.Equal("FailedAuthentication", agent.Client().GetState(agent.Sd("PutFile"), false));
         }
@@ -139,11 +151,17 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void AJoinWorkgroupThatVdiPrepareFailsIsReportedToTheManager()
+        public void AJoinWorkgroupOrDomainThatVdiPrepareFailsIsReportedToTheManagerAndEndsAsAFailure()
         {
+            Func<int> tasksEnded = () => agent.Log().Split('\n').Count(l => l.Contains("DomainerTask.Work()="));
+            var ended = tasksEnded();
             Assert.Equal(CommandResult.Running, agent.Client().JoinWorkgroup(agent.Sd("JoinWorkgroup"), "WG", false));
+            Assert.Equal(CommandResult.Running, agent.Client().JoinDomain(agent.Sd("JoinDomain"), "corp", "", "admin", "pw", false));
 
             agent.WaitForReport("JoinWorkgroup,Failed,Join workgroup failed");
+            agent.WaitForReport("JoinDomain,Failed,Join workgroup failed");
+            TestSupport.WaitUntil(() => tasksEnded() == ended + 2, 30000, "both tasks");
+            Assert.DoesNotContain("DomainerTask.Work()=Success", agent.Log());
         }
 
         [Fact]

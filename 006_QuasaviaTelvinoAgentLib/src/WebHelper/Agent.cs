@@ -137,11 +137,12 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
 
             while (!succeeded && (attempt < maxAttempts))
             {
+                AgentClient ws = null;
                 try
                 {
                     attempt++;
 
-                    AgentClient ws = new AgentClient();
+                    ws = new AgentClient();
                     succeeded = ws.Ping();
 
                     // Close on a faulted channel throws, so a faulted channel is aborted instead
@@ -165,6 +166,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                 }
                 catch
                 {
+                    if (ws != null) ws.Abort();
                 }
             }
 
@@ -215,11 +217,12 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
 
             while (!succeeded && (attempt < maxAttempts))
             {
+                AgentClient ws = null;
                 try
                 {
                     attempt++;
 
-                    AgentClient ws = new AgentClient(getBinding(), endpoint);
+                    ws = new AgentClient(getBinding(), endpoint);
                     succeeded = ws.Ping();
 
                     try
@@ -241,6 +244,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                 }
                 catch
                 {
+                    if (ws != null) ws.Abort();
                     Helper.TakeABreak(MinRetryTimeIncreaseInMilliseconds * attempt, RetryTimeRangeInMilliseconds);
                 }
             }

@@ -147,8 +147,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
         }
 
         /// <summary>
-        /// While no endpoint is known, attempt is not incremented, so the loop keeps polling until
-        /// an endpoint appears. Only calls that reach the manager count toward maxAttempts.
+        /// Each try counts toward maxAttempts, also one that finds no endpoint known.
         /// </summary>
         public static bool updateState(AgentInfo agentStateToReport, int maxAttempts)
         {
@@ -178,10 +177,10 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                             {
                                 logger.Error("Manager Endpoint missing");
                             }
+                            attempt++;
 
                             if (attempt < maxAttempts)
                             {
-                                // At attempt 0 this wait is 0 ms plus up to 70 ms of spread.
                                 Helper.TakeABreak(MinRetryTimeIncreaseInMilliseconds*attempt,
                                                   RetryTimeRangeInMilliseconds);
                             }
@@ -243,9 +242,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                         {
                         }
                     }
-                    // This also runs before a later retry, so "Max attempts exceeded" can be
-                    // logged for every failed try, not only the last one.
-                    if (!succeeded)
+                    if (!succeeded && attempt >= maxAttempts)
                     {
                         Helper.LogError("updateState", new Exception("Max attempts exceeded"));
                     }
@@ -259,7 +256,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
             // GetState reports act as health pings and are counted rather than logged each time.
             if (desc.StartsWith("updateState(GetState,"))
             {
-              if (desc == "updateState(GetState,Success)")
+              if (desc == "updateState(GetState,Success)" && succeeded)
               {
                
                   // The counter wraps to 0 before the increment so it never overflows.
@@ -429,6 +426,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                             {
                                 logger.Error("Manager Endpoint missing");
                             }
+                            attempt++;
 
                             if (attempt < maxAttempts)
                             {
