@@ -19,8 +19,7 @@ namespace Selvidex.Telvino.VDIPrepare
 
 
         /// <summary>
-        /// Any exception thrown here is logged and swallowed. The exit code is then whatever was
-        /// last assigned, or 0 if nothing was assigned before the throw.
+        /// Any exception thrown here is logged and ends the run with exit code 1.
         /// </summary>
         static void Main(string[] args)
         {
@@ -314,12 +313,12 @@ namespace Selvidex.Telvino.VDIPrepare
                         break;
                     case PrepareAction.SetStaticIP:
                         // The static IP action does not set an exit code, so it exits with 0
-                        // unless an exception is caught and logged.
+                        // unless an exception is caught.
                         Quasavia.Telvino.TelvinoAgent.Common.IPUtils.SetNetworkAdapter(Options.ipconfig);
                         break;
                     default:
-                        // An action value that is not handled is thrown here and only logged by
-                        // the catch below.
+                        // An action value that is not handled is thrown here and logged by the
+                        // catch below, which fails the run.
                         throw new ArgumentOutOfRangeException();
                 }
             }
@@ -327,7 +326,7 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 Util.logMessageToFile(ex.Message);
                 Util.logMessageToFile(ex.StackTrace);
-
+                Environment.ExitCode = 1;
             }
         }
     }

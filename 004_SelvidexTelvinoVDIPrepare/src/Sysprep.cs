@@ -35,12 +35,13 @@ namespace Selvidex.Telvino.VDIPrepare
 			String result = "Pacific Standard Time";
 			try
 			{
-				TimeZone tz = TimeZone.CurrentTimeZone;
+				TimeZoneInfo tz = TimeZoneInfo.Local;
 				if(tz != null)
 				{
-                    // StandardName is the non-daylight name, for example "Eastern Standard Time".
-                    // The answer file and the registry lookup under Time Zones both use that form.
-                    result = tz.StandardName;
+                    // Id is the zone's key under Time Zones, for example "Eastern Standard Time",
+                    // whatever the display language. The answer file and the registry lookup both
+                    // use that form.
+                    result = tz.Id;
                     Util.logMessageToFile("Current time zone is " + result);
 				}
 			}
@@ -321,8 +322,8 @@ namespace Selvidex.Telvino.VDIPrepare
         **************************************************************************/
         public static int generateWinXPAnswerFile(String sysprepTemplate, bool copyProfile, String productKey)
         {
-            // Stays "" if the template cannot be read, but the folder copy below still runs and
-            // writes an empty sysprep.inf. The result then depends only on the copy succeeding.
+            // Stays "" if the template cannot be read; the folder copy below still runs, but the
+            // result stays -1.
             String sysprepString = "";
             int result = -1;
             try
@@ -400,7 +401,7 @@ namespace Selvidex.Telvino.VDIPrepare
                             // the copied sysprep.exe and is not overwritten by a template copy.
                             Util.writeToFile(drive + "\\sysprep\\", "sysprep.inf", sysprepString);
 
-                            result = 0;
+                            result = String.IsNullOrEmpty(sysprepString) ? -1 : 0;
                         }
                     }
                     else
@@ -428,8 +429,8 @@ namespace Selvidex.Telvino.VDIPrepare
 		 **************************************************************************/
 		public static bool generateWin7AnswerFile(String sysprepTemplate, bool copyProfile, String productKey)
 		{
-			// Inverted sense: true means a required value was missing. Any of the three failing
-			// checks sets it, but an exception leaves it false.
+			// Inverted sense: true means the template or a required value was missing, or the
+			// generation threw.
 			bool result = false;
 			try
 			{
@@ -490,10 +491,14 @@ namespace Selvidex.Telvino.VDIPrepare
 						Util.logMessageToFile("Sysprep content is empty");	
 					}
 				}
+				else
+				{
+					result = true;
+					Util.logMessageToFile("Sysprep template is null or empty. Failed to generate answer file");
+				}
 
 				// The file goes next to sysprep.exe because sysprepWin7 passes
-				// /unattend:sysprep.xml relative to that working directory. Without a template it
-				// is still written, and it is empty.
+				// /unattend:sysprep.xml relative to that working directory.
 				String path = Util.getEnvironmentVariable("windir");
                 Util.writeToFile(path + @"\system32\sysprep\", "sysprep.xml", sysprepString);
 				
@@ -502,6 +507,7 @@ namespace Selvidex.Telvino.VDIPrepare
 			{
                 Util.logMessageToFile(ex.Message);
                 Util.logMessageToFile(ex.StackTrace);
+                result = true;
 			}
 			return result;
 		}

@@ -201,12 +201,13 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 if (rootPath != null && rootPath.Length > 0 && property != null && property.Length > 0)
                 {
-                    var rk = Registry.LocalMachine;
-                    rk = rk.OpenSubKey(rootPath);
-                    // If the key does not exist, OpenSubKey returns null. The exception that
-                    // follows is caught, and the method returns false.
-                    var value = rk.GetValue(property);
-                    isExist = value != null;
+                    using (var rk = Registry.LocalMachine.OpenSubKey(rootPath))
+                    {
+                        // If the key does not exist, OpenSubKey returns null. The exception that
+                        // follows is caught, and the method returns false.
+                        var value = rk.GetValue(property);
+                        isExist = value != null;
+                    }
                 }
 
             }
@@ -226,9 +227,10 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 if (rootPath != null && rootPath.Length > 0 && property != null && property.Length > 0)
                 {
-                    var rk = Registry.LocalMachine;
-                    rk = rk.OpenSubKey(rootPath);
-                    rValue = rk.GetValue(property);
+                    using (var rk = Registry.LocalMachine.OpenSubKey(rootPath))
+                    {
+                        rValue = rk.GetValue(property);
+                    }
                 }
 
             }
@@ -246,9 +248,10 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 if (rootPath != null && rootPath.Length > 0)
                 {
-                    var rk = Registry.LocalMachine;
-                    rk = rk.OpenSubKey(rootPath);
-                    subkeys = rk.GetSubKeyNames();
+                    using (var rk = Registry.LocalMachine.OpenSubKey(rootPath))
+                    {
+                        subkeys = rk.GetSubKeyNames();
+                    }
                 }
 
             }
@@ -788,13 +791,13 @@ namespace Selvidex.Telvino.VDIPrepare
         }
 
         /// <summary>
-        /// Reads the value of the first orgname line in the custom XP template. An empty string is
-        /// returned when the custom folder path is empty.
+        /// Reads the value of the first orgname line in the custom XP template. defaultPrefix is
+        /// returned when the custom folder path, the file or the line is missing.
         /// </summary>
         public static string getXPDesktopPrefix(string defaultPrefix)
         {
             string customFolderPath = Util.getCustomFolderPath();
-            string optionValue = "";
+            string optionValue = defaultPrefix;
             if (!String.IsNullOrEmpty(customFolderPath))
             {
                 string xpTemplatePath = customFolderPath + Sysprep.SYSPREP_XP_TEMPLATE;

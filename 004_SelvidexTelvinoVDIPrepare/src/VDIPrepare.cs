@@ -428,8 +428,7 @@ namespace Selvidex.Telvino.VDIPrepare
         /// <returns></returns>
         public static int activate()
         {
-            // This reports 0 whenever the script ran at all. Its output and exit code are not
-            // checked.
+            // This reports the script's exit code; its output is only logged.
             int nResult = -1;
             try
             {
@@ -447,7 +446,7 @@ namespace Selvidex.Telvino.VDIPrepare
 
                     string sOutput = runResult.Output();
 
-                    nResult = 0;
+                    nResult = runResult.ExitCode;
                 }
             }
             catch (Exception ex)
@@ -613,10 +612,10 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 string sCharacter = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
-                // The seed keeps only the low 16 bits of the tick count, so there are at most
-                // 65536 distinct names, and two machines seeded within the same tick get the same
-                // name. With 8 + 7 = 15 characters, the result fits the NetBIOS limit.
-                Random rand = new Random((int)DateTime.Now.Ticks & 0x0000FFFF);
+                // The seed comes from a new GUID, so machines that name themselves at the same
+                // moment still get different names. With 8 + 7 = 15 characters, the result fits
+                // the NetBIOS limit.
+                Random rand = new Random(Guid.NewGuid().GetHashCode());
                 
                 sbCompName.Append("VDIPREP-");
                 	for (var i = 0; i < 7; i ++) {

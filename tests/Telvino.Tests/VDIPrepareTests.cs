@@ -106,6 +106,9 @@ namespace Telvino.Tests
             SetValue(CurrentVersionKey, "CurrentVersion", "6.1");
             Directory.CreateDirectory(Path.Combine(env["MONO_REGISTRY_PATH"], "LocalMachine", "software", "microsoft", "windows nt", "currentversion", "profilelist", "s-1-5-18"));
             Directory.CreateDirectory(Path.Combine(env["windir"], "system32", "sysprep"));
+            Template("Standard", "SysPrepWin7.template.xml", "");
+            var emptyTemplate = Prepare("--action SysPrep");
+            var shutDownForEmptyTemplate = File.Exists(env["SHUTDOWN_LOG"]);
             Template("Standard", "SysPrepWin7.template.xml", "standard $SystemArchitecture $CopyProfile");
             var standard = Prepare("--action SysPrep --copyprofile");
             var answerFile = Path.Combine(env["windir"], "system32", "sysprep", "sysprep.xml");
@@ -116,6 +119,8 @@ namespace Telvino.Tests
 
             Assert.Equal(Exit(5005), xpWithoutTemplate.ExitCode);
             Assert.Contains("XP sysprep answer file template not found", xpWithoutTemplate.Output);
+            Assert.Equal(Exit(5008), emptyTemplate.ExitCode);
+            Assert.False(shutDownForEmptyTemplate);
             Assert.Equal(0, standard.ExitCode);
             Assert.Equal(0, custom.ExitCode);
             Assert.Equal("standard amd64 true", fromStandard);
@@ -128,16 +133,19 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void SysPrepOnXpWritesTheAnswerFileOfItsTemplateWithTheProductKey()
+        public void SysPrepOnXpWritesTheAnswerFileOfItsTemplateWithTheProductKeyAndFailsOnAnEmptyOne()
         {
             SetValue(CurrentVersionKey, "CurrentVersion", "5.1");
-            Template("Custom", "SysPrepWinXP.template.inf", "[UserData]\nOrgName=\"xpdesk\"\nProductKey=$ProductKey\n");
             var prepareFolder = Path.Combine(env["ProgramFiles"], "Quasavia", "Telvino", "Prepare", "sysprep");
             Directory.CreateDirectory(prepareFolder);
             File.WriteAllText(Path.Combine(prepareFolder, "sysprep.exe"), "");
+            Template("Custom", "SysPrepWinXP.template.inf", "");
+            var emptyTemplate = Prepare("--action SysPrep --key ABCDE-12345");
+            Template("Custom", "SysPrepWinXP.template.inf", "[UserData]\nOrgName=\"xpdesk\"\nProductKey=$ProductKey\n");
 
             var result = Prepare("--action SysPrep --key ABCDE-12345");
 
+            Assert.Equal(Exit(5008), emptyTemplate.ExitCode);
             Assert.Equal(0, result.ExitCode);
             Assert.Equal("[UserData]\nOrgName=\"xpdesk\"\nProductKey=ABCDE-12345\n", File.ReadAllText(Path.Combine(env["SystemDrive"], "sysprep", "sysprep.inf")));
             Assert.Equal("xpdesk", GetValue(CurrentVersionKey, "RegisteredOrganization"));
@@ -189,12 +197,14 @@ namespace Telvino.Tests
         }
 
         [Fact]
-        public void SetStaticIpHandsTheJsonConfigToTheAdapter()
+        public void SetStaticIpHandsTheJsonConfigToTheAdapterAndFailsOnAConfigThatIsNoJson()
         {
             var result = Prepare("--action SetStaticIP --ipconfig '{\"ip\":\"10.0.0.5\",\"subnetmask\":\"255.255.255.0\",\"gateway\":\"10.0.0.1\",\"dns\":\"10.0.0.2\",\"dns1\":\"10.0.0.3\"}'");
             Prepare("--action SetStaticIP --ipconfig '{\"mode\":\"AUTO\"}'");
+            var noJson = Prepare("--action SetStaticIP --ipconfig 'ip=10.0.0.5'");
 
             Assert.Equal(0, result.ExitCode);
+            Assert.Equal(1, noJson.ExitCode);
             Assert.Equal(new[]
             {
                 "EnableStatic IPAddress=10.0.0.5 SubnetMask=255.255.255.0",
@@ -292,7 +302,7 @@ namespace Telvino.Tests
             Directory.CreateDirectory(Path.Combine(root, "Windows", "system32", "sysprep"));
             Directory.CreateDirectory(Path.Combine(root, "Program Files", "Quasavia", "Telvino", "Prepare", "sysprep"));
             File.WriteAllText(Path.Combine(root, "Program Files", "Quasavia", "Telvino", "Prepare", "sysprep", "sysprep.exe"), "");
-            var zone = TimeZone.CurrentTimeZone.StandardName;
+            var zone = TimeZoneInfo.Local.Id;
             SetZoneIndex(zone, 35);
 
             var win7Failed = Sysprep.generateWin7AnswerFile(Template("Custom", "win7.xml", "$SystemArchitecture|$TimeZone|$LocalAdminEnable|$CopyProfile"), true, "");
