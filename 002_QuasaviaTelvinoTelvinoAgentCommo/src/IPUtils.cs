@@ -39,17 +39,18 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
             string dns = getKeyByIPconfig(ipConfig, "dns");
             string dns1 = getKeyByIPconfig(ipConfig, "dns1");
             string mode = getKeyByIPconfig(ipConfig, "mode");
-            string.Format("SetNetworkAdapter(ip : {0},subnetmask:{1},gateway:{2},dns:{3},dns1:{4},mode:{5}", ip, subnetmask, gateway, dns, dns1, mode);
+            logger.Info(string.Format("SetNetworkAdapter(ip : {0},subnetmask:{1},gateway:{2},dns:{3},dns1:{4},mode:{5}", ip, subnetmask, gateway, dns, dns1, mode));
 
 
             bool isSucceed = false;
             ManagementBaseObject setIP = null;
             //在WMI中，win32_NetworkAdapterConfiguration相当于网络适配器
-            ManagementClass networkAdapConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection networkAdapters = networkAdapConfig.GetInstances();
+            using (ManagementClass networkAdapConfig = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection networkAdapters = networkAdapConfig.GetInstances())
             foreach (ManagementObject networkAdapter in networkAdapters)
             {
                 //启用IP的网卡
+                using (networkAdapter)
                 if ((bool)networkAdapter["IPEnabled"])
                 {
                     try
@@ -84,7 +85,13 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                         setIP = networkAdapter.GetMethodParameters("EnableStatic");
                         setIP.SetPropertyValue("IPAddress", new String[] { ip });
                         setIP.SetPropertyValue("SubnetMask", new String[] { subnetmask });
-                        networkAdapter.InvokeMethod("EnableStatic", setIP, null);
+                        ManagementBaseObject enableStatic = networkAdapter.InvokeMethod("EnableStatic", setIP, null);
+                        // WMI answers 0 for success and 1 for success after a restart; any other
+                        // code means the address or mask was refused.
+                        if (Convert.ToUInt32(enableStatic["ReturnValue"]) > 1)
+                        {
+                            throw new System.Exception("EnableStatic returned " + enableStatic["ReturnValue"]);
+                        }
 
                         //设置网关地址
                         if (gateway.Equals(string.Empty))
