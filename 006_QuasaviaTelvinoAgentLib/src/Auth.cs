@@ -103,9 +103,14 @@ namespace Quasavia.Telvino.AgentLib
             }
             else 
             {
-                if (!_sdDoubleCheck)
+                bool doubleCheck;
+                lock (SyncRoot)
                 {
+                    doubleCheck = !_sdDoubleCheck;
                     _sdDoubleCheck = true;
+                }
+                if (doubleCheck)
+                {
                     Helper.TakeABreath(10);
                     HypervisorTools.ClearKnownValues(); // We might not know our InstanceID or clientip yet Might as well play safe.
                     // It is probable the client machine got the instance ID when the VM Powered on but that this agent didn't get the instance ID because

@@ -38,11 +38,17 @@ namespace Quasavia.Telvino.AgentLib
 
       // execute the script
 
-      Collection<PSObject> results = pipeline.Invoke();
+      Collection<PSObject> results;
+      try
+      {
+        results = pipeline.Invoke();
+      }
+      finally
+      {
+        // close the runspace
 
-      // close the runspace
-
-      runspace.Close();
+        runspace.Close();
+      }
 
       // convert the script result into a single string
 

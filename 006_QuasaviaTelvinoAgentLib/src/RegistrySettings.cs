@@ -476,11 +476,10 @@ namespace Quasavia.Telvino.AgentLib
         {
             try
             {
-                // Creation is separate because the check opens the key writable; CreateSubKey also
-                // returns a handle that this line never disposes.
+                // Creation is separate because the check opens the key writable.
                 if (!DoesLocalMachineKeyExist(SPECIALACCOUNT_USERLIST))
                 {
-                    Registry.LocalMachine.CreateSubKey(SPECIALACCOUNT_USERLIST);
+                    Registry.LocalMachine.CreateSubKey(SPECIALACCOUNT_USERLIST).Dispose();
                 }
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SPECIALACCOUNT_USERLIST, true))
                 {
@@ -612,13 +611,15 @@ namespace Quasavia.Telvino.AgentLib
                 string ret=null;
                 try
                 {
-                    RegistryKey wowKey = Registry.CurrentUser.OpenSubKey("Volatile Environment");
-                    if (wowKey != null)
+                    using (RegistryKey wowKey = Registry.CurrentUser.OpenSubKey("Volatile Environment"))
                     {
-                        var wowKeys = wowKey.GetValueNames();
-                        foreach (var key in wowKeys)
+                        if (wowKey != null)
                         {
-                            Trace.TraceError("EnumRegistryNames  values " + wowKey.GetValue(key, string.Empty).AsString());
+                            var wowKeys = wowKey.GetValueNames();
+                            foreach (var key in wowKeys)
+                            {
+                                Trace.TraceError("EnumRegistryNames  values " + wowKey.GetValue(key, string.Empty).AsString());
+                            }
                         }
                     }
                 }
