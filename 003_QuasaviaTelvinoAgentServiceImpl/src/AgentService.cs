@@ -93,8 +93,6 @@ namespace Quasavia.Telvino.AgentServiceImpl
                         });
 
                         streamWriter.Write(contents);
-                        streamWriter.Close();
-                        fileStream.Close();
                     }
                     return CommandResult.OK;
                 }
