@@ -192,13 +192,13 @@ namespace Quasavia.Telvino.AgentLib
             return Crypto.Encrypt(Helper.GetHash(action), Helper.GetHash(RegistrySettings.InstanceID));
         }
 
-        public static bool DecryptParameter(string adminName, string p, out string adminName_2)
+        public static bool DecryptParameter(string value, string action, out string decryptedValue)
         {
-            adminName_2 = adminName;
+            decryptedValue = value;
             return true;
         }
 
-        internal static string GetSD(string p, string p_2)
+        internal static string GetSD(string username, string action)
         {
             return "sdsdsd";
         }

@@ -143,10 +143,9 @@ namespace Quasavia.Telvino.AgentLib
     public PSObject executeCommand_test(string funName, CmdParas paralist)
     {
 
-      RunspaceConfiguration RunspaceConfiguration = RunspaceConfiguration.Create();
-      PSSnapInException snapInException = new PSSnapInException();
+      RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
 
-      Runspace runSpace = RunspaceFactory.CreateRunspace(RunspaceConfiguration); //可以创建一个本地运行空间(Local Machine Runspace)
+      Runspace runSpace = RunspaceFactory.CreateRunspace(runspaceConfiguration); //可以创建一个本地运行空间(Local Machine Runspace)
       runSpace.Open();
 
       Pipeline pipeLine = runSpace.CreatePipeline();
@@ -240,7 +239,6 @@ namespace Quasavia.Telvino.AgentLib
   
     public object BeforeCall( string operationName, object[] inputs )
     {
-      object firstInput = inputs.Length > 0 ? inputs[0] : null;
       // 一定要返回非空对象; 如果想中断方法或继续操作，可以使用correlationState 参数的返回值
       Guid id = Guid.NewGuid();                // value returned is the Guid
       return id;

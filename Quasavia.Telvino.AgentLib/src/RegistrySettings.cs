@@ -579,12 +579,12 @@ namespace Quasavia.Telvino.AgentLib
                 string ret = null;
                 try
                 {
-                    using (RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
+                    using (RegistryKey sessionDataKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
                     {
-                        String[] wowKeys = wowKey.GetSubKeyNames();
-                        foreach (String key in wowKeys)
+                        String[] sessionNames = sessionDataKey.GetSubKeyNames();
+                        foreach (String key in sessionNames)
                         {
-                            using (RegistryKey sessionKey = wowKey.OpenSubKey(key))
+                            using (RegistryKey sessionKey = sessionDataKey.OpenSubKey(key))
                                 ret =  sessionKey.GetValue("ViewClient_IP_Address", string.Empty).AsString();
                         }
                     }
@@ -611,14 +611,14 @@ namespace Quasavia.Telvino.AgentLib
                 string ret=null;
                 try
                 {
-                    using (RegistryKey wowKey = Registry.CurrentUser.OpenSubKey("Volatile Environment"))
+                    using (RegistryKey environmentKey = Registry.CurrentUser.OpenSubKey("Volatile Environment"))
                     {
-                        if (wowKey != null)
+                        if (environmentKey != null)
                         {
-                            var wowKeys = wowKey.GetValueNames();
-                            foreach (var key in wowKeys)
+                            var valueNames = environmentKey.GetValueNames();
+                            foreach (var key in valueNames)
                             {
-                                Trace.TraceError("EnumRegistryNames  values " + wowKey.GetValue(key, string.Empty).AsString());
+                                Trace.TraceError("EnumRegistryNames  values " + environmentKey.GetValue(key, string.Empty).AsString());
                             }
                         }
                     }
@@ -644,10 +644,10 @@ namespace Quasavia.Telvino.AgentLib
                 string ret = null;
                 try
                 {
-                    using (RegistryKey wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
+                    using (RegistryKey sessionDataKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\VMware, Inc.\VMware VDM\SessionData"))
                     {
-                        String[] wowKeys = wowKey.GetSubKeyNames();
-                        foreach (String key in wowKeys)
+                        String[] sessionNames = sessionDataKey.GetSubKeyNames();
+                        foreach (String key in sessionNames)
                         {
                             Trace.TraceError("EnumRegistryNames reg subkey : " + (key));
                         }

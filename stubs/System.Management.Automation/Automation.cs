@@ -179,10 +179,6 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class PSSnapInException : Exception
-    {
-    }
-
     public static class RunspaceFactory
     {
         public static Runspace CreateRunspace()

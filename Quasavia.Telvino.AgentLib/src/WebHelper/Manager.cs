@@ -44,9 +44,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                  "8020",
                  "axis2/services/AgentListenerImplService.AgentListenerImplServiceHttpSoap11Endpoint");
             
-            EndpointAddress epa = new EndpointAddress(tempEndpoint);
-           
-            return epa;
+            return new EndpointAddress(tempEndpoint);
         }
 
         
@@ -169,9 +167,9 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                     try
                     {
                     
-                        EndpointAddress manager_addr = Endpoint;
+                        EndpointAddress managerAddress = Endpoint;
                
-                        if (manager_addr == null)
+                        if (managerAddress == null)
                         {
                             if (attempt < 2)
                             {
@@ -187,7 +185,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                         }
                         else
                         {
-                            manager = getAgentListenerClient(manager_addr);
+                            manager = getAgentListenerClient(managerAddress);
                             attempt++;
 
                             manager.updateState(Auth.GetSD("DTAgent", "updateState"), agentStateToReport.ToXml());
@@ -371,9 +369,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
 
         public static AgentListenerImplServicePortTypeClient getAgentListenerClient(EndpointAddress remoteAddress)
         {
-            AgentListenerImplServicePortTypeClient amanager = null;
-
-            BasicHttpBinding bind =  new BasicHttpBinding
+            BasicHttpBinding binding =  new BasicHttpBinding
             {
                 Security =
                                     {
@@ -385,10 +381,8 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                                     }
             };
 
-            amanager = new AgentListenerImplServicePortTypeClient(
-                                bind, remoteAddress);
-
-            return amanager;
+            return new AgentListenerImplServicePortTypeClient(
+                                binding, remoteAddress);
         }
 
 
@@ -409,7 +403,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
             }
 
             int attempt = 0;
-            int comm_ex = 0;
+            int communicationFailures = 0;
             bool succeeded = false;
         
 
@@ -418,9 +412,9 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                 AgentListenerImplServicePortTypeClient manager = null;
                 try
                 {
-                  EndpointAddress manager_addr = Endpoint;
+                  EndpointAddress managerAddress = Endpoint;
 
-                  if (manager_addr == null)
+                  if (managerAddress == null)
                         {
                             if (attempt < 2)
                             {
@@ -436,7 +430,7 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                         }
                         else
                         {
-                        // Endpoint is read again here and may differ from manager_addr if IP
+                        // Endpoint is read again here and may differ from managerAddress if IP
                         // changed in between.
                         manager = getAgentListenerClient(Endpoint);
 
@@ -467,14 +461,14 @@ namespace Quasavia.Telvino.AgentLib.WebHelper
                 }
                 catch(CommunicationException)
                 {
-                    comm_ex++;
-                    logger.Info("ping   Communication Exception  DBG " + comm_ex);
+                    communicationFailures++;
+                    logger.Info("ping   Communication Exception  DBG " + communicationFailures);
 
                     // Logs an error on the 1st, 11th, 21st and later communication failures; every
                     // failure is still logged at Info.
-                    if ((comm_ex % 10 == 1))
+                    if ((communicationFailures % 10 == 1))
                     {
-                        logger.Error("ping Communication Exception (" + comm_ex + ")");
+                        logger.Error("ping Communication Exception (" + communicationFailures + ")");
                     }
 
                     if (attempt < maxAttempts)
