@@ -51,7 +51,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
           AgentHost.agentServiceHost.Abort();
           AgentHost.logger.Info("Telvino Agent Service Close");
         }
-        AgentHost.agentServiceHost = (ServiceHost) null;
+        AgentHost.agentServiceHost = null;
       }
       catch (Exception ex)
       {
@@ -70,7 +70,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
               {
                   if (!AgentHost.IsStarted)
                       return;
-                  Helper.Queue((WorkTask)new PingerTask(action, result, reason, false));
+                  Helper.Queue(new PingerTask(action, result, reason, false));
               }
               finally
               {
@@ -83,7 +83,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
     {
       if (!AgentHost.IsStarted)
         return;
-      Helper.Queue((WorkTask) new PingerTask(CommandExecuted.Success, CommandResult.OK, reason, reason.NotEmpty()));
+      Helper.Queue(new PingerTask(CommandExecuted.Success, CommandResult.OK, reason, reason.NotEmpty()));
     }
 
     public static void TickCallback(string reason)
@@ -97,15 +97,15 @@ namespace Quasavia.Telvino.AgentServiceImpl
                     {
                         RegistrySettings.DisconnectSession = 0;
 
-                        bool flag1 = false;
-                        int num1 = 0;
+                        bool listening = false;
+                        int attempts = 0;
                         string ip = null;
 
                         do
                         {
                             if (!AgentHost.IsStarted)
                                 return;
-                            ++num1;
+                            ++attempts;
 
                             try
                             {
@@ -126,13 +126,13 @@ namespace Quasavia.Telvino.AgentServiceImpl
                                 {
                                     int port = 9876;
 
-                                using (var e = (from channelDispatcher in AgentHost.agentServiceHost.ChannelDispatchers
+                                using (var dispatchers = (from channelDispatcher in AgentHost.agentServiceHost.ChannelDispatchers
                                                 where channelDispatcher.Listener.Uri.AbsoluteUri.EndsWith("/TelvinoAgent")
                                                 select channelDispatcher).GetEnumerator())
                                     {
-                                        if (e.MoveNext())
+                                        if (dispatchers.MoveNext())
                                         {
-                                            ChannelDispatcherBase current = e.Current;
+                                            ChannelDispatcherBase current = dispatchers.Current;
                                             port = current.Listener.Uri.Port;
                                             AgentHost.logger.Info("TelvinoAgent Port: " + port);
                                             AgentHost.logger.Info("TelvinoAgent URI: " + current.Listener.Uri.AbsoluteUri);
@@ -141,9 +141,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
 
                                     port = Math.Abs(port);
 
-                                    flag1 = WebHelper.Agent.Ping(5, WebHelper.Agent.EndpointUri(ip, port));
-                                    if (!flag1)
-                            flag1 = WebHelper.Agent.Ping(5, WebHelper.Agent.EndpointUri("localhost", port));
+                                    listening = WebHelper.Agent.Ping(5, WebHelper.Agent.EndpointUri(ip, port));
+                                    if (!listening)
+                            listening = WebHelper.Agent.Ping(5, WebHelper.Agent.EndpointUri("localhost", port));
                                 }
                                 catch
                                 {
@@ -151,19 +151,19 @@ namespace Quasavia.Telvino.AgentServiceImpl
                                 }
                             }
 
-                            if (!flag1 && num1 % 10 == 1)
-                                AgentHost.logger.Info("TelvinoAgent port is not yet listening. Waiting until it does. Attempts: " + (object)num1);
-                            if (!flag1)
-                            Helper.TakeABreak(1500 * (num1 % 5 + 1), 500);
+                            if (!listening && attempts % 10 == 1)
+                                AgentHost.logger.Info("TelvinoAgent port is not yet listening. Waiting until it does. Attempts: " + attempts);
+                            if (!listening)
+                            Helper.TakeABreak(1500 * (attempts % 5 + 1), 500);
                         }
-                        while (!flag1);
+                        while (!listening);
 
-                        if (flag1)
-                    AgentHost.logger.Info("TelvinoAgent port is listening. Attempts: " + (object)num1);
+                        if (listening)
+                    AgentHost.logger.Info("TelvinoAgent port is listening. Attempts: " + attempts);
 
                         Message message = WebHelper.Agent.ContinueLastAfterReboot();
                         if (message != null)
-                    Helper.Queue((WorkTask)new PingerTask(message, true));
+                    Helper.Queue(new PingerTask(message, true));
                     }
                     catch (Exception ex)
                     {

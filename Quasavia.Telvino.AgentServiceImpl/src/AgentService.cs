@@ -19,7 +19,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
   [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
   public class AgentService : IAgentService
   {
-    private static readonly ITerminalServicesManager _manager = (ITerminalServicesManager) new TerminalServicesManager();
+    private static readonly ITerminalServicesManager _manager = new TerminalServicesManager();
     private static readonly object syncRoot = new object();
     private static Log logger = Log.GetLogger("Agent.Service");
 
@@ -39,10 +39,10 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "GetState", out result))
         return "FailedAuthentication";
-      string format = "GetState(" + includeInstallationDetail.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
-      string str = AgentHelper.GetFreshVdiAgentState((string) null, false).ToXml();
-      AgentService.logger.Info(format + "= " + str.Replace(Environment.NewLine, string.Empty));
-      return str;
+      string call = "GetState(" + includeInstallationDetail.ToString(CultureInfo.InvariantCulture) + ")";
+      string stateXml = AgentHelper.GetFreshVdiAgentState(null, false).ToXml();
+      AgentService.logger.Info(call + "= " + stateXml.Replace(Environment.NewLine, string.Empty));
+      return stateXml;
     }
 
     public string ExecuteAndWait(string sd, string command, string parameters, string workingDir, string stdIn, int maxRunTimeInSeconds)
@@ -50,11 +50,11 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "ExecuteAndWait", out result))
         return "FailedAuthentication";
-      string format = "ExecuteAndWait(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ")";
-      AgentRunResult runResult = Helper.Run(command, parameters, workingDir, (Identity) null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1);
-      string str = runResult != null ? runResult.ToXml() : CommandResult.Failed.ToString();
-      AgentService.logger.Info(format + "=" + str.Replace(Environment.NewLine, string.Empty));
-      return str;
+      string call = "ExecuteAndWait(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ")";
+      AgentRunResult runResult = Helper.Run(command, parameters, workingDir, null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1);
+      string answer = runResult != null ? runResult.ToXml() : CommandResult.Failed.ToString();
+      AgentService.logger.Info(call + "=" + answer.Replace(Environment.NewLine, string.Empty));
+      return answer;
     }
 
     public CommandResult PutFile(string sd, string filePath, byte[] contents)
@@ -86,11 +86,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
                     using (FileStream fileStream = new FileStream(filePath, !append ? FileMode.Create : FileMode.Append))
                     using (StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default))
                     {
-                        AgentService.logger.Info("PutTextFile  {0} : {1} ", new object[]
-                        {
-                            filePath,
-                            contents
-                        });
+                        AgentService.logger.Info("PutTextFile  {0} : {1} ", filePath, contents);
 
                         streamWriter.Write(contents);
                     }
@@ -102,12 +98,12 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "LogOffAllUsers", out result))
         return result;
-      string format = "LogOffAllUsers( )";
-      AgentService.logger.Info(format);
+      string call = "LogOffAllUsers( )";
+      AgentService.logger.Info(call);
       ITerminalServer localServer = AgentService._manager.GetLocalServer();
       var sessions = localServer.GetSessions();
       AgentService.logger.Info("LogOff User .=======.. " + sessions);
-      foreach (ITerminalServicesSession servicesSession in (IEnumerable<ITerminalServicesSession>) sessions)
+      foreach (ITerminalServicesSession servicesSession in sessions)
       {
         AgentService.logger.Info("LogOff User .=======.. " + servicesSession);
         AgentService.logger.Info("session.ClientIPAddress=======.. " + servicesSession.ClientIPAddress);
@@ -132,9 +128,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "DisconnectAllUsers", out result))
         return result;
-      string format = "DisconnectAllUsers()";
-      AgentService.logger.Info(format);
-      foreach (ITerminalServicesSession servicesSession in (IEnumerable<ITerminalServicesSession>) AgentService._manager.GetLocalServer().GetSessions())
+      string call = "DisconnectAllUsers()";
+      AgentService.logger.Info(call);
+      foreach (ITerminalServicesSession servicesSession in AgentService._manager.GetLocalServer().GetSessions())
       {
         if (servicesSession.ClientIPAddress != null)
         {
@@ -149,7 +145,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
           }
         }
       }
-      AgentService.logger.Info(format + "=" + (object) CommandResult.OK);
+      AgentService.logger.Info(call + "=" + CommandResult.OK);
       return CommandResult.OK;
     }
 
@@ -174,13 +170,13 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "SysPrep", out result))
         return result;
-      CommandResult commandResult = Helper.Queue((WorkTask) new PrepareTask()
+      CommandResult commandResult = Helper.Queue(new PrepareTask()
       {
         Mode = PreparerMode.SysPrep,
         CopyProfile = copyProfile,
         ProductKey = productKey
       });
-      AgentService.logger.Info("SysPrep(" + copyProfile.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")=" + (object) commandResult);
+      AgentService.logger.Info("SysPrep(" + copyProfile.ToString(CultureInfo.InvariantCulture) + ")=" + commandResult);
       return commandResult;
     }
 
@@ -193,15 +189,15 @@ namespace Quasavia.Telvino.AgentServiceImpl
         return CommandResult.FailedAuthentication;
       if (!Auth.DecryptParameter(password, "VdiPrep", out password))
         return CommandResult.FailedAuthentication;
-            string format = "VdiPrep(" + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + computerName.AsString() + "," + withPvd.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
-      CommandResult commandResult = Helper.Queue((WorkTask) new PrepareTask()
+            string call = "VdiPrep(" + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + computerName.AsString() + "," + withPvd.ToString(CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue(new PrepareTask()
       {
         Mode = PreparerMode.VdiPrep,
         AdminName = adminName,
         Password = password,
         ComputerName = computerName
       });
-      AgentService.logger.Info(format + "=" + (object) commandResult);
+      AgentService.logger.Info(call + "=" + commandResult);
       return commandResult;
     }
 
@@ -225,9 +221,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
             AgentService.logger.Info("DecryptParameter(password) = false");
         return CommandResult.FailedAuthentication;
       }
-        string format = "JoinDomain(" + domainName.AsString() + ", " + orgUnit.AsString() + ", " + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + enableFastRefresh.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
-      AgentService.logger.Info("begin Helper.Queue " + format);
-      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+        string call = "JoinDomain(" + domainName.AsString() + ", " + orgUnit.AsString() + ", " + adminName.AsString() + ", " + (password.NotEmpty() ? "*******" : "null") + "," + enableFastRefresh.ToString(CultureInfo.InvariantCulture) + ")";
+      AgentService.logger.Info("begin Helper.Queue " + call);
+      CommandResult commandResult = Helper.Queue(new DomainerTask()
       {
         Mode = DomainerMode.JoinDomain,
         Name = domainName,
@@ -236,7 +232,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
         Password = password,
         EnableFastRefresh = enableFastRefresh
       });
-      AgentService.logger.Info(format + "=" + (object) commandResult);
+      AgentService.logger.Info(call + "=" + commandResult);
       return commandResult;
     }
 
@@ -245,14 +241,14 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "JoinWorkgroup", out result))
         return result;
-            string format = "JoinWorkgroup(" + workGroupName.AsString() + ", " + enableFastRefresh.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
-      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+            string call = "JoinWorkgroup(" + workGroupName.AsString() + ", " + enableFastRefresh.ToString(CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue(new DomainerTask()
       {
         Mode = DomainerMode.JoinWorkgroup,
         Name = workGroupName,
         EnableFastRefresh = enableFastRefresh
       });
-      AgentService.logger.Info(format + "=" + (object) commandResult);
+      AgentService.logger.Info(call + "=" + commandResult);
       return commandResult;
     }
 
@@ -261,9 +257,9 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "Execute", out result))
         return result;
-      string format = "Execute(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ", " + commandId.AsString() + ")";
-      ThreadPool.QueueUserWorkItem(notUsed => Helper.Run(command, parameters, workingDir, (Identity) null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1, commandId, (string) null, true));
-      AgentService.logger.Info(format + "=" + (object) CommandResult.OK);
+      string call = "Execute(" + command.AsString() + ", " + parameters.AsString() + ", " + workingDir.AsString() + ", " + maxRunTimeInSeconds.AsString() + ", " + commandId.AsString() + ")";
+      ThreadPool.QueueUserWorkItem(notUsed => Helper.Run(command, parameters, workingDir, null, stdIn, new CLog(), maxRunTimeInSeconds > 0 ? maxRunTimeInSeconds * 1000 : -1, commandId, null, true));
+      AgentService.logger.Info(call + "=" + CommandResult.OK);
       return CommandResult.OK;
     }
 
@@ -272,15 +268,15 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "SetComputerName", out result))
         return result;
-      string format = "SetComputerName(" + newComputerName.AsString() + ", " + reArm.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
-      CommandResult commandResult = Helper.Queue((WorkTask) new DomainerTask()
+      string call = "SetComputerName(" + newComputerName.AsString() + ", " + reArm.ToString(CultureInfo.InvariantCulture) + ")";
+      CommandResult commandResult = Helper.Queue(new DomainerTask()
       {
         Mode = DomainerMode.SetComputerName,
         Name = newComputerName,
         Rearm = reArm,
         ForceReboot = forceReboot
       });
-      AgentService.logger.Info(format + "= " + (object) commandResult);
+      AgentService.logger.Info(call + "= " + commandResult);
       return commandResult;
     }
 
@@ -290,14 +286,14 @@ namespace Quasavia.Telvino.AgentServiceImpl
                 CommandResult result = CommandResult.Error;
                 if (!Auth.IsValidFromVdiManager(sd, "RestartSelf", out result))
                     return result;
-                string format = "RestartSelf(" + upgradeFirst.ToString((IFormatProvider)CultureInfo.InvariantCulture) + ")";
+                string call = "RestartSelf(" + upgradeFirst.ToString(CultureInfo.InvariantCulture) + ")";
                 if (!upgradeFirst)
                 {
-                    result = Helper.Queue((WorkTask)new RestarterTask()
+                    result = Helper.Queue(new RestarterTask()
                     {
                         ProcessName = Process.GetCurrentProcess().ProcessName
                     });
-                    AgentService.logger.Info(format + "= " + (object)result);
+                    AgentService.logger.Info(call + "= " + result);
                     return result;
                 }
                 lock (AgentService.syncRoot)
@@ -310,21 +306,16 @@ namespace Quasavia.Telvino.AgentServiceImpl
                         AgentService.logger.Info(url);
                         if (Helper.DownloadFile(url, destFileName))
                         {
-                            AgentRunResult agentRunResult = (AgentRunResult)null;
                             string parameters = "--action=upgradeMonitor --silent";
-                            agentRunResult = Helper.Run(destFileName, parameters, (string)null, (Identity)null, (string)null, (CLog)null, -1, (string)null, (string)null, false);
+                            AgentRunResult agentRunResult = Helper.Run(destFileName, parameters, null, null, null, null, -1, null, null, false);
                             Helper.DeleteFile(destFileName);
                             if (agentRunResult != null && agentRunResult.exitCode == 0)
                                 result = CommandResult.OK;
                         }
                         else
-                            AgentService.logger.Info("DownloadFile({0},{1}) failed", new object[2]
-                            {
-                                (object) url,
-                                (object) destFileName
-                            });
+                            AgentService.logger.Info("DownloadFile({0},{1}) failed", url, destFileName);
                     }
-                    AgentService.logger.Info(format + "=" + (object)result);
+                    AgentService.logger.Info(call + "=" + result);
                     return result;
                 }
             }
@@ -334,11 +325,11 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "RestartService", out result))
         return result;
-            string format = "RestartService(" + serviceName.AsString() + ")";
+            string call = "RestartService(" + serviceName.AsString() + ")";
       Helper.StopService(serviceName);
       Helper.StartService(serviceName);
       CommandResult commandResult = !Helper.IsServiceRunning(serviceName) ? CommandResult.Error : CommandResult.OK;
-      AgentService.logger.Info(format + "=" + (object) commandResult);
+      AgentService.logger.Info(call + "=" + commandResult);
       return commandResult;
     }
 
@@ -347,10 +338,10 @@ namespace Quasavia.Telvino.AgentServiceImpl
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "StopService", out result))
         return result;
-            string format = "StopService(" + serviceName.AsString() + ")";
+            string call = "StopService(" + serviceName.AsString() + ")";
       Helper.StopService(serviceName);
       CommandResult commandResult = !Helper.IsServiceRunning(serviceName) ? CommandResult.OK : CommandResult.Error;
-      AgentService.logger.Info(format + "=" + (object) commandResult);
+      AgentService.logger.Info(call + "=" + commandResult);
       return commandResult;
     }
 
@@ -367,16 +358,16 @@ namespace Quasavia.Telvino.AgentServiceImpl
       {
         AgentService.logger.Info(ex.Message);
       }
-      string format = "Destroy()";
-      CommandResult commandResult = Helper.Queue((WorkTask) new DestroyerTask());
-      AgentService.logger.Info(format + "= " + (object) commandResult);
+      string call = "Destroy()";
+      CommandResult commandResult = Helper.Queue(new DestroyerTask());
+      AgentService.logger.Info(call + "= " + commandResult);
       return commandResult;
     }
 
     public Stream GetFile(string sd, string filePath)
     {
-            string format = "GetFile(" + filePath.AsString() + ")";
-      AgentService.logger.Info(format);
+            string call = "GetFile(" + filePath.AsString() + ")";
+      AgentService.logger.Info(call);
       CommandResult result;
       if (!Auth.IsValidFromVdiManager(sd, "GetFile", out result))
       {
@@ -391,15 +382,15 @@ namespace Quasavia.Telvino.AgentServiceImpl
           throw new JYMissingHypervisorToolsException();
         }
       }
-      Stream stream1 = (Stream) null;
+      Stream stream = null;
       filePath = Environment.ExpandEnvironmentVariables(filePath);
       if (File.Exists(filePath))
-                stream1 = (Stream)new MemoryStream(File.ReadAllBytes(filePath))
+                stream = new MemoryStream(File.ReadAllBytes(filePath))
                 {
                     Position = 0L
                 };
-      AgentService.logger.Info(format + "=" + (stream1 != null ? "stream" : "null"));
-      return stream1;
+      AgentService.logger.Info(call + "=" + (stream != null ? "stream" : "null"));
+      return stream;
     }
 
     public CommandResult DisablePasswordChange(string sd, bool enabled)
@@ -407,10 +398,10 @@ namespace Quasavia.Telvino.AgentServiceImpl
           CommandResult result;
           if (!Auth.IsValidFromVdiManager(sd, "DisablePasswordChange", out result))
               return result;
-            string format = "DisablePasswordChange(" + enabled.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")";
+            string call = "DisablePasswordChange(" + enabled.ToString(CultureInfo.InvariantCulture) + ")";
           RegistrySettings.DisablePasswordChange = enabled ? 1 : 0;
           CommandResult commandResult = CommandResult.OK;
-          AgentService.logger.Info(format + "=" + (object) commandResult);
+          AgentService.logger.Info(call + "=" + commandResult);
           return commandResult;
     }
 
@@ -439,7 +430,7 @@ namespace Quasavia.Telvino.AgentServiceImpl
      	Message message = WebHelper.Agent.ContinueLastAfterReboot();
         if (message != null)
         {
-          Helper.Queue((WorkTask) new PingerTask(message, true));
+          Helper.Queue(new PingerTask(message, true));
         }
         return CommandResult.OK;
     }
