@@ -115,24 +115,24 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                 return false;
             }
 
-            using (var s1 = new ManagementObjectSearcher(
+            using (var serviceSearcher = new ManagementObjectSearcher(
                 "SELECT RemainingWindowsReArmCount " +
                 "FROM SoftwareLicensingService"))
             {
-                using (var result = s1.Get())
+                using (var result = serviceSearcher.Get())
                 {
                     var got = false;
-                    foreach (ManagementBaseObject mo in result)
+                    foreach (ManagementBaseObject service in result)
                     {
                         got = true;
-                        if (mo["RemainingWindowsReArmCount"] != null)
+                        if (service["RemainingWindowsReArmCount"] != null)
                         {
-                            int rta = 0;
-                            if (int.TryParse(mo["RemainingWindowsReArmCount"].AsString(), out rta))
+                            int rearmCount = 0;
+                            if (int.TryParse(service["RemainingWindowsReArmCount"].AsString(), out rearmCount))
                             {
                                 // Any remaining rearm count above zero means no warning. Zero or a
                                 // negative value gives a warning.
-                                if (rta > 0)
+                                if (rearmCount > 0)
                                 {
                                     return false;
                                 }
@@ -150,7 +150,7 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
             // Runs only when the rearm count was missing or could not be parsed. A licensed
             // product with a volume KMS description clears the warning.
             using (
-                var s2 =
+                var productSearcher =
                     new ManagementObjectSearcher(
                         "SELECT ID, ApplicationId, PartialProductKey, LicenseIsAddon, Description, " +
                         "Name, LicenseStatus, LicenseStatusReason " +
@@ -160,13 +160,13 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                         @"AND PartialProductKey != '' " +
                         "AND LicenseIsAddon = false"))
             {
-                using (ManagementObjectCollection result = s2.Get())
+                using (ManagementObjectCollection result = productSearcher.Get())
                 {
-                    foreach (ManagementBaseObject class2 in result)
+                    foreach (ManagementBaseObject product in result)
                     {
                         // LicenseStatus "1" together with a description containing VOLUME_KMS is
                         // the only match that returns false here.
-                        if (class2["LicenseStatus"].AsString() == "1" && class2["Description"].AsString().Contains("VOLUME_KMS"))
+                        if (product["LicenseStatus"].AsString() == "1" && product["Description"].AsString().Contains("VOLUME_KMS"))
                         {
                             return false;
                         }
@@ -275,8 +275,8 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
             try
             {
                 NetJoinStatus status;
-                int num = NetGetJoinInformation(null, out domainPtr, out status);
-                if ((num == 0) && (status == NetJoinStatus.NetSetupDomainName))
+                int returnCode = NetGetJoinInformation(null, out domainPtr, out status);
+                if ((returnCode == Constant.NERR_Success) && (status == NetJoinStatus.NetSetupDomainName))
                 {
                     result = Marshal.PtrToStringAuto(domainPtr);
                 }
@@ -303,11 +303,11 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
             IntPtr lpNameBuffer;
             NetJoinStatus joinStatus;
 
-            int num = NetGetJoinInformation(null, out lpNameBuffer, out joinStatus);
+            int returnCode = NetGetJoinInformation(null, out lpNameBuffer, out joinStatus);
 
             if (lpNameBuffer != IntPtr.Zero) NetApiBufferFree(lpNameBuffer);
 
-            if (num == 0)
+            if (returnCode == Constant.NERR_Success)
             {
                 return joinStatus == NetJoinStatus.NetSetupDomainName;
             }
@@ -391,7 +391,7 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                 var visibleDrives = DriveInfo.GetDrives();
                 _freeDisk1 = 0;
                 _freeDisk2 = 0;
-                var osSplitDriveLetter = Environment.ExpandEnvironmentVariables("%SystemDrive%").ToLower()[0];
+                var systemDriveLetter = Environment.ExpandEnvironmentVariables("%SystemDrive%").ToLower()[0];
                 // Only fixed drives count. Drive letters are compared in lower case against the
                 // first character of %SystemDrive%.
                 foreach (var visibleDrive in visibleDrives.Where(x =>
@@ -401,8 +401,8 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                 {
                     try
                     {
-                        var label = visibleDrive.Name.AsString().ToLower()[0];
-                        if (label == osSplitDriveLetter)
+                        var driveLetter = visibleDrive.Name.AsString().ToLower()[0];
+                        if (driveLetter == systemDriveLetter)
                         {
                             try
                             {
@@ -457,7 +457,7 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                 var visibleDrives = DriveInfo.GetDrives();
                 _totalDisk1 = 0;
                 _totalDisk2 = 0;
-                var osSplitDriveLetter = Environment.ExpandEnvironmentVariables("%SystemDrive%").ToLower()[0];
+                var systemDriveLetter = Environment.ExpandEnvironmentVariables("%SystemDrive%").ToLower()[0];
                 foreach (var visibleDrive in visibleDrives.Where(x =>
                 {
                     return x.DriveType == DriveType.Fixed;
@@ -465,8 +465,8 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                 {
                     try
                     {
-                        var label = visibleDrive.Name.AsString().ToLower()[0];
-                        if (label == osSplitDriveLetter)
+                        var driveLetter = visibleDrive.Name.AsString().ToLower()[0];
+                        if (driveLetter == systemDriveLetter)
                         {
                             try
                             {

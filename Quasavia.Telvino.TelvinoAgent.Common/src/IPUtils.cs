@@ -43,7 +43,7 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
 
 
             bool isSucceed = false;
-            ManagementBaseObject setIP = null;
+            ManagementBaseObject methodParameters = null;
             //在WMI中，win32_NetworkAdapterConfiguration相当于网络适配器
             using (ManagementClass networkAdapConfig = new ManagementClass("Win32_NetworkAdapterConfiguration"))
             using (ManagementObjectCollection networkAdapters = networkAdapConfig.GetInstances())
@@ -64,17 +64,17 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                             // dns1 alone is ignored.
                             if (!dns.Equals(string.Empty))
                             {
-                                setIP = networkAdapter.GetMethodParameters("SetDNSServerSearchOrder");
+                                methodParameters = networkAdapter.GetMethodParameters("SetDNSServerSearchOrder");
 
                                 if (dns1.Equals(string.Empty))
                                 {
-                                    setIP.SetPropertyValue("DNSServerSearchOrder", new String[] { dns });
+                                    methodParameters.SetPropertyValue("DNSServerSearchOrder", new String[] { dns });
                                 }
                                 else
                                 {
-                                    setIP.SetPropertyValue("DNSServerSearchOrder", new String[] { dns, dns1 });
+                                    methodParameters.SetPropertyValue("DNSServerSearchOrder", new String[] { dns, dns1 });
                                 }
-                                networkAdapter.InvokeMethod("SetDNSServerSearchOrder", setIP, null);
+                                networkAdapter.InvokeMethod("SetDNSServerSearchOrder", methodParameters, null);
                             }
                             // DHCP mode stops here so the static address, mask and gateway steps
                             // below are never applied.
@@ -82,10 +82,10 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                             break;
                         }
 
-                        setIP = networkAdapter.GetMethodParameters("EnableStatic");
-                        setIP.SetPropertyValue("IPAddress", new String[] { ip });
-                        setIP.SetPropertyValue("SubnetMask", new String[] { subnetmask });
-                        ManagementBaseObject enableStatic = networkAdapter.InvokeMethod("EnableStatic", setIP, null);
+                        methodParameters = networkAdapter.GetMethodParameters("EnableStatic");
+                        methodParameters.SetPropertyValue("IPAddress", new String[] { ip });
+                        methodParameters.SetPropertyValue("SubnetMask", new String[] { subnetmask });
+                        ManagementBaseObject enableStatic = networkAdapter.InvokeMethod("EnableStatic", methodParameters, null);
                         // WMI answers 0 for success and 1 for success after a restart; any other
                         // code means the address or mask was refused.
                         if (Convert.ToUInt32(enableStatic["ReturnValue"]) > 1)
@@ -101,25 +101,25 @@ namespace Quasavia.Telvino.TelvinoAgent.Common
                         }
                         else
                         {
-                            setIP = networkAdapter.GetMethodParameters("SetGateways");
-                            setIP.SetPropertyValue("DefaultIPGateway", new String[] { gateway });
-                            networkAdapter.InvokeMethod("SetGateways", setIP, null);
+                            methodParameters = networkAdapter.GetMethodParameters("SetGateways");
+                            methodParameters.SetPropertyValue("DefaultIPGateway", new String[] { gateway });
+                            networkAdapter.InvokeMethod("SetGateways", methodParameters, null);
                         }
 
                         //设置DNS地址
                         if (!dns.Equals(string.Empty))
                         {
-                            setIP = networkAdapter.GetMethodParameters("SetDNSServerSearchOrder");
+                            methodParameters = networkAdapter.GetMethodParameters("SetDNSServerSearchOrder");
 
                             if (dns1.Equals(string.Empty))
                             {
-                                setIP.SetPropertyValue("DNSServerSearchOrder", new String[] { dns });
+                                methodParameters.SetPropertyValue("DNSServerSearchOrder", new String[] { dns });
                             }
                             else
                             {
-                                setIP.SetPropertyValue("DNSServerSearchOrder", new String[] { dns, dns1 });
+                                methodParameters.SetPropertyValue("DNSServerSearchOrder", new String[] { dns, dns1 });
                             }
-                            networkAdapter.InvokeMethod("SetDNSServerSearchOrder", setIP, null);
+                            networkAdapter.InvokeMethod("SetDNSServerSearchOrder", methodParameters, null);
                         }
                         isSucceed = true;
                         break;
