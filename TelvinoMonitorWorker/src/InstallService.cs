@@ -47,8 +47,8 @@ namespace Quasavia.Telvino.MonitorWorker
                 return fail;
             }
 
-            var m = "Setup(" + options.ToString(CultureInfo.InvariantCulture) + ")";
-            var r = CommandResult.Failed;
+            var call = "Setup(" + options.ToString(CultureInfo.InvariantCulture) + ")";
+            var result = CommandResult.Failed;
             if (Extenders.NotEmpty(RegistrySettings.InstanceID) && Extenders.NotEmpty(Manager.IP))
             {
 
@@ -59,20 +59,19 @@ namespace Quasavia.Telvino.MonitorWorker
                 Trace.TraceInformation(url);
                 if (Helper.DownloadFile(url, localpath))
                 {
-                    AgentRunResult runResult = null;
-                    runResult = Helper.Run(localpath, options, null);
+                    AgentRunResult runResult = Helper.Run(localpath, options, null);
 
                     Helper.DeleteFile(localpath);
 
                     //0= Success.  TRICKY! THIS is not a full reliable indicator of whether the new Agent is running or not
                     if (runResult != null && runResult.exitCode == 0)
                     {
-                        r = CommandResult.Success;
+                        result = CommandResult.Success;
                     }
                 }
             }
-            Trace.TraceInformation(m + "=" + r);
-            return r;
+            Trace.TraceInformation(call + "=" + result);
+            return result;
         }
 
         /// <summary>
@@ -88,10 +87,10 @@ namespace Quasavia.Telvino.MonitorWorker
                 return fail;
             }
 
-            var m = "RestartSelf(" + upgradeFirst.ToString(CultureInfo.InvariantCulture) + ")";
-            var r = Helper.Queue(new ManualResetEventSetter() { MRE = Program.ExitWorkerResetEvent });
-            Trace.TraceInformation(m + "=" + r);
-            return r;
+            var call = "RestartSelf(" + upgradeFirst.ToString(CultureInfo.InvariantCulture) + ")";
+            var result = Helper.Queue(new ManualResetEventSetter() { MRE = Program.ExitWorkerResetEvent });
+            Trace.TraceInformation(call + "=" + result);
+            return result;
 
         }
 
@@ -109,19 +108,19 @@ namespace Quasavia.Telvino.MonitorWorker
                 return fail;
             }
 
-            var m = "RestartService(" + serviceName + ")";
+            var call = "RestartService(" + serviceName + ")";
 
-            var r = CommandResult.Success;
+            var result = CommandResult.Success;
 
             Helper.StopService(serviceName);
             Helper.StartService(serviceName);
 
             if (!Helper.IsServiceRunning(serviceName))
             {
-                r = CommandResult.Failed;
+                result = CommandResult.Failed;
             }
-            Trace.TraceInformation(m + "=" + r);
-            return r;
+            Trace.TraceInformation(call + "=" + result);
+            return result;
         }
 
         /// <summary>
@@ -165,15 +164,15 @@ namespace Quasavia.Telvino.MonitorWorker
                 return fail;
             }
 
-            var m = "StopInstalls()";
+            var call = "StopInstalls()";
             Helper.TerminateProcess("DpAgent");
             Agent.CleanupLastAction();
             AgentMonitor.CleanupLastAction();
 
             //"Success" status is just whether agentexe terminated or not - we're NOT testing anything about the NEW agent)
-            var r = Helper.IsProcessRunning("DpAgent") ? CommandResult.Failed : CommandResult.Success;
-            Trace.TraceInformation(m + "=" + r);
-            return r;
+            var result = Helper.IsProcessRunning("DpAgent") ? CommandResult.Failed : CommandResult.Success;
+            Trace.TraceInformation(call + "=" + result);
+            return result;
         }
 
 

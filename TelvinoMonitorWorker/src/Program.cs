@@ -44,13 +44,13 @@ namespace Quasavia.Telvino.MonitorWorker
             //  6 - after service host has stopped
             Environment.ExitCode = 1;
 
-            InstallServiceHost consoleDuplex = null;
+            InstallServiceHost installServiceHost = null;
             try
             {
                 ExitWorkerResetEvent = new ManualResetEventSlim();
 
-                consoleDuplex = new InstallServiceHost();
-                consoleDuplex.Start();
+                installServiceHost = new InstallServiceHost();
+                installServiceHost.Start();
 
                 Environment.ExitCode = 2;
                 AppDomain.CurrentDomain.DomainUnload += (_, l) =>
@@ -108,13 +108,13 @@ namespace Quasavia.Telvino.MonitorWorker
             }
             finally
             {
-                if (consoleDuplex != null)
+                if (installServiceHost != null)
                 {
                     if (Environment.ExitCode < 5)
                     {
                         Environment.ExitCode = 5;
                     }
-                    consoleDuplex.Stop();
+                    installServiceHost.Stop();
                     if (Environment.ExitCode < 6)
                     {
                         Environment.ExitCode = 6;
