@@ -41,9 +41,9 @@ namespace Selvidex.Telvino.VDIPrepare
                 Options = new VDIPrepareOptions();
                 // Parser errors are written to standard error. Matching of option names is not
                 // case sensitive.
-                var@settings = new CommandLineParserSettings(Console.Error, false);
+                var settings = new CommandLineParserSettings(Console.Error, false);
                 settings.CaseSensitive = false;
-                var@parser = new CommandLineParser(settings);
+                var parser = new CommandLineParser(settings);
 
                 if (!parser.ParseArguments(args, Options))
                 {
@@ -134,15 +134,15 @@ namespace Selvidex.Telvino.VDIPrepare
                         if (result == 0 || result == 5009)
                         {
                             //Join workgroup
-                            var result1 = VDIPrepare.joinWorkgroup(string.IsNullOrEmpty(Options.WorkgroupName) ? "WORKGROUP" : Options.WorkgroupName);
-                            if (result1 == 0)
+                            var joinWorkgroupResult = VDIPrepare.joinWorkgroup(string.IsNullOrEmpty(Options.WorkgroupName) ? "WORKGROUP" : Options.WorkgroupName);
+                            if (joinWorkgroupResult == 0)
                             {
                                 Environment.ExitCode = 0;
                             }
                             else
                             {
                                 Environment.ExitCode = 5003;
-                                Console.WriteLine("Join workgroup failed with error code " + result1 + " " + Util.getErrorMessage(result1));
+                                Console.WriteLine("Join workgroup failed with error code " + joinWorkgroupResult + " " + Util.getErrorMessage(joinWorkgroupResult));
                             }
                         }
                         else
@@ -158,13 +158,13 @@ namespace Selvidex.Telvino.VDIPrepare
                         Sysprep.sysprep(Options.CopyProfile,Options.ProductKey);
                         break;
                     case PrepareAction.JoinDomain:
-                        var result4 = VDIPrepare.joinDomain(Options.DomainName, Options.AdminName, Options.Password, Options.OrgUnit);
+                        var joinDomainResult = VDIPrepare.joinDomain(Options.DomainName, Options.AdminName, Options.Password, Options.OrgUnit);
                         // Error 1355 means the domain could not be contacted. The join is retried
                         // exactly once after a 10 second wait, and the code from that retry is the
                         // final result.
-                        if (result4 == 1355)
+                        if (joinDomainResult == 1355)
                         {
-                            Util.logMessageToFile("Join domain return code " + result4);
+                            Util.logMessageToFile("Join domain return code " + joinDomainResult);
                             try
                             {
                                 System.Threading.Thread.Sleep(10000);
@@ -175,18 +175,18 @@ namespace Selvidex.Telvino.VDIPrepare
                                 Util.logMessageToFile(e.StackTrace);
                             }
                             Util.logMessageToFile("Trying again ... ");
-                            result4 = VDIPrepare.joinDomain(Options.DomainName, Options.AdminName, Options.Password, Options.OrgUnit);
+                            joinDomainResult = VDIPrepare.joinDomain(Options.DomainName, Options.AdminName, Options.Password, Options.OrgUnit);
                         }
-                        Util.logMessageToFile("Join domain return code " + result4);
-                        if (result4 == 0)
+                        Util.logMessageToFile("Join domain return code " + joinDomainResult);
+                        if (joinDomainResult == 0)
                         {
                             // Fast refresh desktops have machine password changes disabled. Every
                             // other desktop has them re-enabled so the registry is left in a known
                             // state.
                             if (Options.EnableFastRefresh)
                             {
-                                int result3 = VDIPrepare.disablePasswordChange();
-                                if (result3 == 0)
+                                int passwordChangeResult = VDIPrepare.disablePasswordChange();
+                                if (passwordChangeResult == 0)
                                 {
                                     Util.logMessageToFile("Enabled fast refresh");
                                 }
@@ -197,8 +197,8 @@ namespace Selvidex.Telvino.VDIPrepare
                             }
                             else
                             {
-                                int result3 = VDIPrepare.enablePasswordChange();
-                                if (result3 == 0)
+                                int passwordChangeResult = VDIPrepare.enablePasswordChange();
+                                if (passwordChangeResult == 0)
                                 {
                                     Util.logMessageToFile("Not a fast refresh desktop. Password change allowed");
                                 }
@@ -214,7 +214,7 @@ namespace Selvidex.Telvino.VDIPrepare
                         else
                         {
                             Environment.ExitCode = 5001;
-                            Console.WriteLine("Domain join failed with error code " + result4 + " reason(if available) " + Util.getErrorMessage(result4));
+                            Console.WriteLine("Domain join failed with error code " + joinDomainResult + " reason(if available) " + Util.getErrorMessage(joinDomainResult));
 
                         }
                         break;
@@ -222,27 +222,27 @@ namespace Selvidex.Telvino.VDIPrepare
                         // Unlike the VDIPrepare action, this unjoins without first checking domain
                         // membership. A machine that is not in a domain therefore gets whatever
                         // code unjoinDomain returns.
-                        var result5 = VDIPrepare.unjoinDomain(Options.AdminName, Options.Password);
+                        var unjoinResult = VDIPrepare.unjoinDomain(Options.AdminName, Options.Password);
 
-                        Util.logMessageToFile("Unjoin domain return code " + result5);
-                        if (result5 == 0)
+                        Util.logMessageToFile("Unjoin domain return code " + unjoinResult);
+                        if (unjoinResult == 0)
                         {
                             
-                            var result2 = VDIPrepare.joinWorkgroup(string.IsNullOrEmpty(Options.WorkgroupName) ? "WORKGROUP" : Options.WorkgroupName);
-                            if (result2 == 0)
+                            var workgroupResult = VDIPrepare.joinWorkgroup(string.IsNullOrEmpty(Options.WorkgroupName) ? "WORKGROUP" : Options.WorkgroupName);
+                            if (workgroupResult == 0)
                             {
                                 Environment.ExitCode = 0;
                             }
                             else
                             {
                                 Environment.ExitCode = 5003;
-                                Console.WriteLine("Join workgroup failed with error code " + result2 + " " + Util.getErrorMessage(result2));
+                                Console.WriteLine("Join workgroup failed with error code " + workgroupResult + " " + Util.getErrorMessage(workgroupResult));
                             }
                         }
                         else
                         {
                             Environment.ExitCode = 5002;
-                            Console.WriteLine("Domain unjoin failed with error code " + result5 + " " + Util.getErrorMessage(result5));
+                            Console.WriteLine("Domain unjoin failed with error code " + unjoinResult + " " + Util.getErrorMessage(unjoinResult));
                         }
                         break;
                     case PrepareAction.SetComputerName:
@@ -252,10 +252,10 @@ namespace Selvidex.Telvino.VDIPrepare
                         }
                         
                         Util.logMessageToFile("SetComputerName forceReboot " + Options.forceReboot);
-                        int result6 = VDIPrepare.renameComputer(Options.AdminName, Options.Password, Options.ComputerName, Options.forceReboot);
+                        int renameResult = VDIPrepare.renameComputer(Options.AdminName, Options.Password, Options.ComputerName, Options.forceReboot);
                         // 5009 from renameComputer is treated as a success, and it is passed on as
                         // the exit code so the caller can tell it apart from 0.
-                        if (result6 == 0 || result6 == 5009)
+                        if (renameResult == 0 || renameResult == 5009)
                         {
                             if (Options.Rearm)
                             {
@@ -277,24 +277,24 @@ namespace Selvidex.Telvino.VDIPrepare
                                     }
                                 }
                                 VDIPrepare.rearm();
-                                if (result6 == 0)
+                                if (renameResult == 0)
                                 {
                                     Environment.ExitCode = 0;
                                 }
-                                if (result6 == 5009)
+                                if (renameResult == 5009)
                                 {
                                     Environment.ExitCode = 5009;
                                 }
                             }
                             else
                             {
-                                if (result6 == 0 || result6 == 5009)
+                                if (renameResult == 0 || renameResult == 5009)
                                 {
-                                    if (result6 == 0)
+                                    if (renameResult == 0)
                                     {
                                         Environment.ExitCode = 0;
                                     }
-                                    if (result6 == 5009)
+                                    if (renameResult == 5009)
                                     {
                                         Environment.ExitCode = 5009;
                                     }
@@ -306,7 +306,7 @@ namespace Selvidex.Telvino.VDIPrepare
                         else
                         {
                             Environment.ExitCode = 5004;
-                            Console.WriteLine("Rename computer failed with error code " + result6);
+                            Console.WriteLine("Rename computer failed with error code " + renameResult);
 
                         }
                         

@@ -80,8 +80,8 @@ namespace Selvidex.Telvino.VDIPrepare
                         // A missing or non-numeric value throws here and is only logged, so the
                         // result stays "". Exceptions from readRegistry itself are caught by the
                         // outer try.
-                        int code1 = Convert.ToInt32(code);
-                        if (code1 == -1)
+                        int index = Convert.ToInt32(code);
+                        if (index == -1)
                         {
                             result = "";
                         }
@@ -90,7 +90,7 @@ namespace Selvidex.Telvino.VDIPrepare
                             // Zero-pads to three digits as the XP answer file expects, for example
                             // 35 becomes "035" and 4 becomes "004". A value of 1000 or more keeps
                             // all its digits.
-                            result = string.Format("{0:000}", code1);
+                            result = string.Format("{0:000}", index);
                         }
                     }
                     catch(Exception ex)
@@ -253,9 +253,9 @@ namespace Selvidex.Telvino.VDIPrepare
 			}
 
 			//local admin 
-			bool local = isLocalAdminEnabled();
-			Util.logMessageToFile("Is local admin account enabled?: " + local);
-			if (local)
+			bool adminEnabled = isLocalAdminEnabled();
+			Util.logMessageToFile("Is local admin account enabled?: " + adminEnabled);
+			if (adminEnabled)
 			{
 				// This XML fragment is spliced into the Win7 template at $LocalAdminEnable. Order
 				// 2 assumes the template already has a command at Order 1 in the same block, and
@@ -540,7 +540,7 @@ namespace Selvidex.Telvino.VDIPrepare
             {
                 String path = drive + "\\sysprep\\sysprep.exe";
                 String param = " -reseal -mini -quiet";
-                String wokdir = drive + "\\sysprep\\";
+                String workdir = drive + "\\sysprep\\";
 
                 int err = generateWinXPAnswerFile(sysprepTemplate + SYSPREP_XP_TEMPLATE, copyProfile, productKey);
                 if (err != 0)
@@ -557,7 +557,7 @@ namespace Selvidex.Telvino.VDIPrepare
                     // Status is set to "prepared" before sysprep runs, so it reads as prepared
                     // even if sysprep.exe fails.
                     VDIPrepare.updatePrepareStatus("prepared");	
-                    CRunResult result = Util.Run(path, param, wokdir);
+                    CRunResult result = Util.Run(path, param, workdir);
                     Util.logMessageToFile("[WinXp]SysPrep.exe(" + param + ")=" + result.ExitCode + ", " + result.Output());
                     //ends point
                     //now let's shut down
@@ -597,10 +597,10 @@ namespace Selvidex.Telvino.VDIPrepare
 			Util.updateRegistryString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "RegisteredOrganization", desktopPrefix);
 			Util.updateRegistryString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "RegisteredOwner", desktopPrefix);
 
-			String winDrive = Util.getEnvironmentVariable("windir");
-			if(winDrive != null)
+			String winDir = Util.getEnvironmentVariable("windir");
+			if(winDir != null)
 			{
-				String workdir = winDrive + @"\System32\Sysprep\";
+				String workdir = winDir + @"\System32\Sysprep\";
 				String path = workdir + "sysprep.exe";
 				String param = " /generalize /oobe /shutdown /unattend:sysprep.xml";
 
@@ -672,10 +672,10 @@ namespace Selvidex.Telvino.VDIPrepare
 					if (String.IsNullOrEmpty(sysprepLocation))
 					{
 						Util.logMessageToFile("XP custom sysprep template not found");
-						String path1 = Util.getStandardFolderPath();
-						if (!String.IsNullOrEmpty(path1) && Util.isFileFound(path1 + Sysprep.SYSPREP_XP_TEMPLATE))
+						String standardPath = Util.getStandardFolderPath();
+						if (!String.IsNullOrEmpty(standardPath) && Util.isFileFound(standardPath + Sysprep.SYSPREP_XP_TEMPLATE))
 						{
-							sysprepLocation = path1;
+							sysprepLocation = standardPath;
 							Util.logMessageToFile("XP standard sysprep template found");
 						}
 					}
@@ -718,13 +718,13 @@ namespace Selvidex.Telvino.VDIPrepare
 					if (String.IsNullOrEmpty(sysprepLocation))
 					{
 						Util.logMessageToFile("Win 7 custom sysprep template not found");
-						String path1 = Util.getStandardFolderPath();
-						Util.logMessageToFile("Looking at " + path1);
+						String standardPath = Util.getStandardFolderPath();
+						Util.logMessageToFile("Looking at " + standardPath);
 						// This branch uses Path.Combine while the others concatenate. A standard
 						// folder path without a trailing separator is found only here.
-						if (!String.IsNullOrEmpty(path1) && Util.isFileFound(Path.Combine(path1, Sysprep.SYSPREP_7_TEMPLATE)))
+						if (!String.IsNullOrEmpty(standardPath) && Util.isFileFound(Path.Combine(standardPath, Sysprep.SYSPREP_7_TEMPLATE)))
 						{
-							sysprepLocation = path1;
+							sysprepLocation = standardPath;
 							Util.logMessageToFile("Win 7 standard sysprep template found");
 						}
 					}
@@ -766,12 +766,12 @@ namespace Selvidex.Telvino.VDIPrepare
 					if (String.IsNullOrEmpty(sysprepLocation))
 					{
 						Util.logMessageToFile("Win 7 custom sysprep template not found");
-						String path1 = Util.getStandardFolderPath();
-						if (!String.IsNullOrEmpty(path1))
+						String standardPath = Util.getStandardFolderPath();
+						if (!String.IsNullOrEmpty(standardPath))
 						{
-							if (Util.isFileFound(path1 + Sysprep.SYSPREP_7_TEMPLATE))
+							if (Util.isFileFound(standardPath + Sysprep.SYSPREP_7_TEMPLATE))
 							{
-								sysprepLocation = path1;
+								sysprepLocation = standardPath;
 								Util.logMessageToFile("Win 7 standard sysprep template found");
 							}
 						}
@@ -853,10 +853,10 @@ namespace Selvidex.Telvino.VDIPrepare
                         registry.Append(profile);
                         registry.Append(@"\");
                         registry.Append(userProfiles[i]);
-                        String absyValue = Util.readRegistry(registry.ToString(), key);
+                        String profilePath = Util.readRegistry(registry.ToString(), key);
                         // An empty or missing ProfileImagePath does not count as stale; only a
                         // path whose folder is gone does.
-                        if (!String.IsNullOrEmpty(absyValue) && (!Directory.Exists(absyValue)))
+                        if (!String.IsNullOrEmpty(profilePath) && (!Directory.Exists(profilePath)))
                         {
                             nonmatch = true;
                             break;
@@ -888,8 +888,8 @@ namespace Selvidex.Telvino.VDIPrepare
                         registry.Append(profile);
                         registry.Append(@"\");
                         registry.Append(userProfiles[i]);
-                        String absyValue = Util.readRegistry(registry.ToString(), key);
-                        if (!String.IsNullOrEmpty(absyValue) && (!Directory.Exists(absyValue)))
+                        String profilePath = Util.readRegistry(registry.ToString(), key);
+                        if (!String.IsNullOrEmpty(profilePath) && (!Directory.Exists(profilePath)))
                         {
                             //delete this
                             bool deleted = Util.deleteRegistrySubTree(registry.ToString());

@@ -908,15 +908,15 @@ namespace Selvidex.Telvino.VDIPrepare
         public static int rearmCount()
         {
             int intRemainingCount = 10;
-            var q1n = "SELECT * FROM SoftwareLicensingService";
+            var query = "SELECT * FROM SoftwareLicensingService";
             try
             {
-                var mos1 = new ManagementObjectSearcher("root\\CIMV2", q1n);
-                foreach (ManagementObject mo1 in mos1.Get())
+                var searcher = new ManagementObjectSearcher("root\\CIMV2", query);
+                foreach (ManagementObject service in searcher.Get())
                 {
                     try
                     {
-                        intRemainingCount = Convert.ToInt32(mo1["RemainingWindowsReArmCount"]);
+                        intRemainingCount = Convert.ToInt32(service["RemainingWindowsReArmCount"]);
                     }
                     catch (Exception ex)
                     {

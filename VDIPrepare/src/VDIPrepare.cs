@@ -13,9 +13,6 @@ namespace Selvidex.Telvino.VDIPrepare
         // https://msdn.microsoft.com/en-us/library/windows/desktop/aa392154(v=vs.85).aspx
         private const int JOIN_WORKGROUP = 0;
         private const int JOIN_DOMAIN = 1;
-        /// <summary>
-        /// Not used in this file; the P/Invoke path uses the JoinOptions enum instead.
-        /// </summary>
         private const int ACCT_CREATE = 2; /// if this flag is not set along with JOIN_DOMAIN flag, you must create the account
         private const int ACCT_DELETE = 4;
         private const int WIN9X_UPGRADE = 16;
@@ -127,21 +124,21 @@ namespace Selvidex.Telvino.VDIPrepare
             Util.logMessageToFile("OU " + OU);
 
             // Options
-            int i_JoinDomainOrWorkGroupOption = 3;
-            object[] myArray = new object[5];
+            int i_JoinDomainOrWorkGroupOption = JOIN_DOMAIN | ACCT_CREATE;
+            object[] methodArgs = new object[5];
 
             
-                myArray[0] = domain;
-                myArray[1] = password;
-                myArray[2] = username;
-                myArray[3] = OU;
-                myArray[4] = i_JoinDomainOrWorkGroupOption;
+                methodArgs[0] = domain;
+                methodArgs[1] = password;
+                methodArgs[2] = username;
+                methodArgs[3] = OU;
+                methodArgs[4] = i_JoinDomainOrWorkGroupOption;
             
 
             
             try
             {
-                ret = Util.callWMIMethod("JoinDomainOrWorkgroup", myArray);
+                ret = Util.callWMIMethod("JoinDomainOrWorkgroup", methodArgs);
             }
             catch (Exception ex)
             {
@@ -193,16 +190,16 @@ namespace Selvidex.Telvino.VDIPrepare
         {
             int ret = -1;
             // Options
-            int i_JoinDomainOrWorkGroupOption = 0;
-            object[] myArray = new object[5];
+            int i_JoinDomainOrWorkGroupOption = JOIN_WORKGROUP;
+            object[] methodArgs = new object[5];
 
             
-                myArray[0] = workgroupName;
-                myArray[4] = i_JoinDomainOrWorkGroupOption;
+                methodArgs[0] = workgroupName;
+                methodArgs[4] = i_JoinDomainOrWorkGroupOption;
             
             try
             {
-                ret = Util.callWMIMethod("JoinDomainOrWorkgroup", myArray);
+                ret = Util.callWMIMethod("JoinDomainOrWorkgroup", methodArgs);
             }
             catch (Exception ex)
             {
@@ -220,17 +217,17 @@ namespace Selvidex.Telvino.VDIPrepare
             int ret = -1;
             // Options
             int i_JoinDomainOrWorkGroupOption = 0;
-            object[] myArray = new object[3];
+            object[] methodArgs = new object[3];
 
             
-                myArray[0] = password;
-                myArray[1] = username;
-                myArray[2] = i_JoinDomainOrWorkGroupOption;
+                methodArgs[0] = password;
+                methodArgs[1] = username;
+                methodArgs[2] = i_JoinDomainOrWorkGroupOption;
                 
                 
             try
             {
-                ret = Util.callWMIMethod("UnjoinDomainOrWorkgroup", myArray);
+                ret = Util.callWMIMethod("UnjoinDomainOrWorkgroup", methodArgs);
             }
             catch (Exception ex)
             {
@@ -313,13 +310,13 @@ namespace Selvidex.Telvino.VDIPrepare
             int ret = -1;
             try
             {
-                object[] myArray = new object[3];
+                object[] methodArgs = new object[3];
 
-                myArray[0] = newName;
-                myArray[1] = password;
-                myArray[2] = username;                
+                methodArgs[0] = newName;
+                methodArgs[1] = password;
+                methodArgs[2] = username;                
 
-                ret = Util.callWMIMethod("Rename", myArray);
+                ret = Util.callWMIMethod("Rename", methodArgs);
 
             }
             catch (Exception ex)
@@ -443,8 +440,6 @@ namespace Selvidex.Telvino.VDIPrepare
                     CRunResult runResult = Util.Run(exeName, param, "");
 
                     Util.logMessageToFile(runResult.Output());
-
-                    string sOutput = runResult.Output();
 
                     nResult = runResult.ExitCode;
                 }
