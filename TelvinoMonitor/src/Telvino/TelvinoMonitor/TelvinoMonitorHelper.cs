@@ -278,8 +278,6 @@ namespace Quasavia.Telvino.TelvinoMonitor
         {
             try
             {
-                var me = Process.GetCurrentProcess().Id;
-
                 foreach (var p in Process.GetProcessesByName(processName))
                 {
                     try

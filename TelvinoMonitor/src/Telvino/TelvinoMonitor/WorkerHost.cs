@@ -147,7 +147,7 @@ namespace Quasavia.Telvino.TelvinoMonitor
 
                         string selfDeleteCmd = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\viabCleanup.bat");
 
-                        string[] foo =
+                        string[] noLines =
                         {
                         };
                         // A forced restart after 7 seconds. The cleanup below must be set up
@@ -155,19 +155,19 @@ namespace Quasavia.Telvino.TelvinoMonitor
                         TelvinoMonitorHelper.Run("shutdown", "-t 7 -r -f -d p:4:2");
                         try
                         {
-                            System.IO.File.WriteAllLines(selfDeleteCmd, foo);
+                            System.IO.File.WriteAllLines(selfDeleteCmd, noLines);
                             
                             var selfDetonatingCommand = selfDeleteCmd.Replace(".bat", "2.bat");
-                            System.IO.File.WriteAllLines(selfDetonatingCommand, foo);
-                            var runOnceRegVal = @"" + "\"" + selfDetonatingCommand + "\"";
-                            using (Microsoft.Win32.RegistryKey pathKey = Microsoft.Win32.Registry.LocalMachine.
+                            System.IO.File.WriteAllLines(selfDetonatingCommand, noLines);
+                            var runOnceRegVal = "\"" + selfDetonatingCommand + "\"";
+                            using (Microsoft.Win32.RegistryKey runOnceKey = Microsoft.Win32.Registry.LocalMachine.
                                    OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true))
                             {
-                                if (pathKey != null)
+                                if (runOnceKey != null)
                                 {
                                     // RunOnce runs the second script once at the next logon after
                                     // the reboot.
-                                    pathKey.SetValue("viabFinalCleanup", runOnceRegVal);
+                                    runOnceKey.SetValue("viabFinalCleanup", runOnceRegVal);
                                 }
                             }
 
