@@ -16,7 +16,7 @@ namespace Quasavia.Telvino.AgentLib
 
                   // A timeout of -1 is passed here, so the call is expected to wait until the
                   // script ends.
-                  AgentRunResult retVal = Helper.Run(Helper.getTelvinoScriptFile("Destroy.cmd"), (string)null, null, null, null,
+                  AgentRunResult retVal = Helper.Run(Helper.getTelvinoScriptFile("Destroy.cmd"), null, null, null, null,
                                           clog, -1, null, null, false);
 
                   if (retVal != null && retVal.exitCode == 0)

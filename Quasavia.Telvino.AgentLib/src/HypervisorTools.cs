@@ -216,7 +216,7 @@ namespace Quasavia.Telvino.AgentLib
       /// Keys are lowercased and cached. An empty key returns string.Empty. Missing tools are
       /// rethrown; any other error is logged and returns whatever was read.
       /// </summary>
-      public static string Get(string key, bool getFromCitrixKeyIfNotInHypervisorTool = true)
+      public static string Get(string key, bool getFromAgentKeyIfNotInHypervisorTool = true)
       {
           string ret = string.Empty;
 
@@ -330,7 +330,7 @@ namespace Quasavia.Telvino.AgentLib
 
                       if (string.IsNullOrEmpty(ret))
                       {
-                          if (getFromCitrixKeyIfNotInHypervisorTool)
+                          if (getFromAgentKeyIfNotInHypervisorTool)
                           {
                               ret = RegistrySettings.TelvinoAgent_Get(key);
                           }
