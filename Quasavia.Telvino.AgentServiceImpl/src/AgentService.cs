@@ -4,7 +4,6 @@ using WebHelper = Quasavia.Telvino.AgentLib.WebHelper;
 using Quasavia.Telvino.TelvinoAgent.Common;
 using Quasavia.Telvino.ServiceContract;
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
